@@ -173,7 +173,7 @@ static AS FindTrustAnchor(Domain Name,out Domain Anchor)
 { // return Anchor to zone entry.
   Anchor=Name;
   while (true)
-  { RC rc=Anchor.Test(QT.DS,DCAT.Any);
+  { RC rc=Anchor.Test(QT.DS,DCAT.ANY);
     if (rc==RC.Ok) return AS.Secure;
     ZoneInfo zi=Cache.Zone[Anchor];
     if (zi!=null)

@@ -11,7 +11,7 @@ class ZoneInfo
 
 class Loader
     {
-    public static void Save(Domain Owner,QT T,List<Single> Values,List<DnsRecord> Records)
+    public static void Save(Domain Owner,QT T,List<Single> Values,List<DnsRecord> Records = null)
         {
         Owner.Save(T,Values);
         if (Records != null)

@@ -594,6 +594,11 @@ internal sealed class Domain {
     Cache.Log("Saved [" + this + " " + T + "] " + ND);
   }
 
+  public void Save(QT T, List<Single> Values) {
+    if (T == QT.NS) Save(T, new AltNameServers(Values.ToArray()));
+    else for (int i = Values.Count - 1; i >= 0; i--) Save(T, Values[i]);
+  }
+
   public void Remove(QT T, DCAT Category) { if (D != null) D = D.Remove(T, Category); }
 
 
@@ -726,7 +731,7 @@ internal sealed class Domain {
     }
   }
 
-  public int GetCachedEntropy(QT T, Single S, ref int Alt) {
+  public int GetCachedEntropy(QT T, Single S, out int Alt) {
     if (D != null) {
       int t = D.ExistsData(S, Cache.Clock - 172800);
       if (t != 0) {

@@ -9,7 +9,7 @@ internal enum RC {
 internal enum OPCODE { QUERY = 0 }
 
 internal enum OC {
-    Ping = 5, QRPT = 200
+    Ping = 5, QRPT = 200, PingRadio = 65001
 }
 
 internal enum QRS {
@@ -45,7 +45,9 @@ internal enum DCAT : byte {
     ANY = PW + W + Glue + Data + Apex + Anchor,		/* Any type except S/SD */
     ANYQRP = 0xff,			/* Any type, including SD */
     ANYWIRE = PW + W + S,
-    ANYDATA = Data + Apex
+    ANYDATA = Data + Apex,
+    All = ANYQRP, ANY_NS = ANYQRP, Raw = ANYQRP,
+    DnAuth = W, OA = Apex, OG = Data, OQ = PW, RD = W, Referral = Glue
 }
 
 internal enum Algorithm : int {
