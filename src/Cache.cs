@@ -125,8 +125,18 @@ static class Cache
       && B[23] == 0 && B[24] == (int)OC.QRPT;
   }
 
+  // Ask the closest enclosing name servers known (zone data or cache), else the root hints.
   public static void Recurse( QT T, Domain Name, Task Cont )
-  { throw new NotImplementedException( "Recursive resolution: Cache.Recurse, converging responses, caching" );
+  { NameServer Server = null;
+    for ( Domain D = T == QT.DS && !Name.IsRoot ? Name.Parent : Name; D != null && Server == null; D = D.Parent )
+    { NS X = (NS)D.Pick( QT.NS, DCAT.ANY );
+      if ( X != null ) Server = new NameServer( D, X.D, X.TTL );
+    }
+    if ( Server == null )
+    { if ( RootHints.Count == 0 ) { Cont.Go( RC.ServerFail ); return; }
+      Server = new RootNameServer( RootHints.ToArray() );
+    }
+    new MergeRequest( Server, T, Name, Cont );
   }
 
   // Root.TimeCheck: timeouts, transfers, clean-ups and the cache sweep.
