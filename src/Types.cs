@@ -595,6 +595,8 @@ internal sealed class Domain {
   }
 
   public void Save(QT T, List<Single> Values) {
+    long v = ++Cache.Version;
+    foreach (Single S in Values) S.Version = v;
     if (T == QT.NS) Save(T, new AltNameServers(Values.ToArray()));
     else for (int i = Values.Count - 1; i >= 0; i--) Save(T, Values[i]);
   }
