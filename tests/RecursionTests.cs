@@ -1,0 +1,95 @@
+using System;
+using System.Linq;
+
+// The converge rules of MergeRequest, fed with responses built on the wire.
+// The name server never resolves, so MergeRequest sends nothing by itself.
+
+public class RecursionTests
+{
+  sealed class Quiet : NameServer
+  { public Quiet() : base( Domain.Root, Domain.New( "ns", Domain.Root ), 3600 ) { IP = new byte[] { 127, 0, 0, 77 }; }
+    public override byte[] Resolve( MergeRequest Mr ){ return null; }
+  }
+
+  sealed class Caller : Task
+  { public RC Got = RC.NotFound;
+    public Caller( QT T, Domain Name ) : base( T, Name ) { Mask = DCAT.W; }
+    public override void Go( RC Status ){ Got = Status; }
+    public override bool OkToContinue(){ return true; }
+    public override bool Contains( QT T, Domain Q, DCAT M ){ return false; }
+    public override void Log( string s ){ }
+  }
+
+  static Domain Name( string s )
+  { Domain D = Domain.Root;
+    foreach ( string l in s.Split( '.' ).Reverse() ) D = Domain.New( l, D );
+    return D;
+  }
+
+  static MergeRequest Start( Domain N, QT T ){ return new MergeRequest( new Quiet(), T, N, new Caller( T, N ) ); }
+
+  static Action<DnsTx> A( uint ip ){ return Tx => Tx.PutU32( ip ); }
+
+  // A response (flags QR + Flags) to the question N T, with records (section, owner, type, data) and a Ping option.
+  static DnsRx Reply( Domain N, QT T, int Flags, byte[] Ping, params (int S, Domain Owner, QT T, Action<DnsTx> D)[] RRs )
+  { DnsTx Tx = new DnsTx( 4096 );
+    Tx.Put16( 7 ); Tx.Put16( 0x8000 | Flags ); Tx.Put16( 1 );
+    for ( int s = 0; s < 3; s++ ) Tx.Put16( RRs.Count( r => r.S == s ) + ( s == 2 && Ping != null ? 1 : 0 ) );
+    Tx.PutNameU( N ); Tx.Put16( (int)T ); Tx.Put16( 1 );
+    foreach ( var r in RRs.OrderBy( r => r.S ) )
+    { Tx.PutNameU( r.Owner ); Tx.Put16( (int)r.T ); Tx.Put16( 1 ); Tx.Put32( 3600 );
+      int At = Tx.Ix; Tx.Put16( 0 ); r.D( Tx );
+      int End = Tx.Ix; Tx.Ix = At; Tx.Put16( End - At - 2 ); Tx.Ix = End;
+    }
+    if ( Ping != null ) { OPT O = new OPT(); O.Options.Add( new Option { Code = OC.Ping, Data = Ping } ); O.Write( Tx ); }
+    DnsRx Rx = new DnsRx( 0 );
+    Rx.Buffer = Tx.TrimBuffer(); Rx.N = Rx.Buffer.Length; Rx.Ix = 2;
+    return Rx;
+  }
+
+  static bool Converge( MergeRequest M, DnsRx Rx, int Entropy ){ Rx.Parse2(); return M.Converge( Rx, Entropy ); }
+
+  [Fact]
+  public void SpoofedDataIsNotAcceptedAndMatchingResponsesConverge()
+  { lock ( Cache.Workers )
+    { Domain N = Name( "www.spoof.test" );
+      MergeRequest M = Start( N, QT.A );
+      uint Good = 0xC0000201, Bad = 0x06060606;
+      // The spoof carries the good address too, but its RRset has another size.
+      Assert.False( Converge( M, Reply( N, QT.A, 0x400, null, ( 0, N, QT.A, A( Good ) ), ( 0, N, QT.A, A( Bad ) ) ), 30 ) );
+      Assert.False( Converge( M, Reply( N, QT.A, 0x400, null, ( 0, N, QT.A, A( Good ) ) ), 30 ) );
+      Assert.True( Converge( M, Reply( N, QT.A, 0x400, null, ( 0, N, QT.A, A( Good ) ) ), 30 ) );
+      Assert.Equal( RC.Ok, M.Rcode );
+      Assert.Equal( new[] { Good }, N.Fetch( QT.A, DCAT.W ).L.Select( r => ( (A)r.D ).D ) );
+    }
+  }
+
+  [Fact]
+  public void NegativeAnswerIsCached()
+  { lock ( Cache.Workers )
+    { Domain N = Name( "nothere.neg.test" ), Zone = Name( "neg.test" );
+      MergeRequest M = Start( N, QT.A );
+      Action<DnsTx> Soa = Tx =>
+      { Tx.PutNameU( Name( "ns.neg.test" ) ); Tx.PutNameU( Name( "hostmaster.neg.test" ) );
+        foreach ( int x in new[] { 1, 7200, 900, 1209600, 300 } ) Tx.Put32( x );
+      };
+      Assert.True( Converge( M, Reply( N, QT.A, 0x400 | (int)RC.NameError, null, ( 1, Zone, QT.SOA, Soa ) ), 80 ) );
+      Assert.Equal( RC.NameError, N.Test( QT.A, DCAT.W ) );
+      Assert.Equal( RC.NameError, N.Test( QT.MX, DCAT.W ) );
+    }
+  }
+
+  [Fact]
+  public void TruncatedResponseLeadsToTcp()
+  { lock ( Cache.Workers )
+    { Domain N = Name( "big.tc.test" );
+      MergeRequest M = Start( N, QT.TXT );
+      SimpleQuery Sq = new SimpleQuery( M ); // One UDP query to 127.0.0.77, where nothing answers.
+      Assert.Equal( TP.UDP, M.NS.Protocol );
+      Sq.ProcessResponse( RC.Ok, Reply( N, QT.TXT, 0x400 | 0x200, Sq.ExtID ) ); // TC, the Ping echoed.
+      Assert.Equal( TP.TCP, M.NS.Protocol );
+      Assert.False( M.Finished );
+      M.Finish( RC.ServerFail );
+    }
+  }
+}
