@@ -48,7 +48,7 @@ public class AuthoritativeTests
   { DnsRx W = ServerFixture.Udp( "any.wild.example.test", QT.A );
     Assert.Equal( "any.wild.example.test", W.Section[0].Single().Name.ToString() );
     DnsRx C = ServerFixture.Udp( "web.example.test", QT.A, Rd: true );
-    Assert.Equal( new[] { QT.CNAME, QT.A }, C.Section[0].Select( r => r.T ) );
+    Assert.Equal( new[] { QT.CNAME, QT.A }, C.Section[0].Select( r => r.T ).ToArray() );
     DnsRx Ref = ServerFixture.Udp( "host.sub.example.test", QT.A );
     Assert.False( Ref.F.AA );
     Assert.Equal( QT.NS, Ref.Section[1].Single().T );
