@@ -126,11 +126,13 @@ static class Cache
   }
 
   // Ask the closest enclosing name servers known (zone data or cache), else the root hints.
+  // A name server inside the zone it serves is of use only when its address is known too.
   public static void Recurse( QT T, Domain Name, Task Cont )
   { NameServer Server = null;
     for ( Domain D = T == QT.DS && !Name.IsRoot ? Name.Parent : Name; D != null && Server == null; D = D.Parent )
     { NS X = (NS)D.Pick( QT.NS, DCAT.ANY );
-      if ( X != null ) Server = new NameServer( D, X.D, X.TTL );
+      if ( X != null && ( !X.D.EndsWith( D ) || X.D.Test( Any_Address, DCAT.ANY ) == RC.Ok ) )
+        Server = new NameServer( D, X.D, X.TTL );
     }
     if ( Server == null )
     { if ( RootHints.Count == 0 ) { Cont.Go( RC.ServerFail ); return; }

@@ -80,6 +80,21 @@ public class RecursionTests
   }
 
   [Fact]
+  public void ReferralIsCachedWithItsGlueOnly()
+  { lock ( Cache.Workers )
+    { Domain N = Name( "www.ref.test" ), Zone = Name( "ref.test" ), Ns = Name( "ns.ref.test" ), Evil = Name( "evil.test" );
+      MergeRequest M = Start( N, QT.A );
+      Assert.True( Converge( M, Reply( N, QT.A, 0, null, ( 1, Zone, QT.NS, Tx => Tx.PutNameU( Ns ) ),
+        ( 2, Ns, QT.A, A( 0xC6336432 ) ), ( 2, Evil, QT.A, A( 0x06060606 ) ) ), 80 ) );
+      Assert.Same( Zone, M.Result.ReferTo );
+      Assert.Equal( RC.Ok, M.Rcode );
+      Assert.Equal( Ns, ( (NS)Zone.Pick( QT.NS, DCAT.ANY ) ).D );
+      Assert.Equal( RC.Ok, Ns.Test( QT.A, DCAT.ANY ) );
+      Assert.Equal( RC.NotFound, Evil.Test( QT.A, DCAT.ANY ) );
+    }
+  }
+
+  [Fact]
   public void TruncatedResponseLeadsToTcp()
   { lock ( Cache.Workers )
     { Domain N = Name( "big.tc.test" );
