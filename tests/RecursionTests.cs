@@ -1,9 +1,15 @@
 using System;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 
-// The converge rules of MergeRequest, fed with responses built on the wire.
-// The name server never resolves, so MergeRequest sends nothing by itself.
+// Recursion through the server, with a root server of the test's own on 127.0.0.2;
+// then the converge rules of MergeRequest, fed with responses built on the wire
+// (their name server never resolves, so MergeRequest sends nothing by itself).
+// In the server's collection: the cache and its trace are the server's, and Cache.Clock is running.
 
+[Collection( "Server" )]
 public class RecursionTests
 {
   sealed class Quiet : NameServer
@@ -48,6 +54,37 @@ public class RecursionTests
   }
 
   static bool Converge( MergeRequest M, DnsRx Rx, int Entropy ){ Rx.Parse2(); return M.Converge( Rx, Entropy ); }
+
+  [Fact]
+  public void RecursesFromTheRootHintsAndAnswersAgainFromTheCache()
+  { using ( Socket Up = new Socket( AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp ) )
+    { Up.Bind( new IPEndPoint( IPAddress.Parse( "127.0.0.2" ), 53 ) );
+      new Thread( () => // Answers every query with A 192.0.2.7, echoing the question (its case) and the OPT (its Ping).
+      { byte[] B = new byte[ 512 ];
+        EndPoint From = new IPEndPoint( IPAddress.Any, 0 );
+        try
+        { while ( true )
+          { int n = Up.ReceiveFrom( B, ref From ), q = 12;
+            while ( B[q] != 0 ) q += B[q] + 1;
+            q += 5;
+            byte[] R = new byte[ n + 16 ];
+            Array.Copy( B, R, q );
+            R[2] = 0x84; R[3] = 0; R[7] = 1;
+            new byte[] { 0xC0, 12, 0, 1, 0, 1, 0, 0, 14, 16, 0, 4, 192, 0, 2, 7 }.CopyTo( R, q );
+            Array.Copy( B, q, R, q + 16, n - q );
+            Up.SendTo( R, From );
+          }
+        } catch ( Exception ) { }
+      } ){ IsBackground = true }.Start();
+      lock ( Cache.Workers ) Cache.RootHints.Add( new byte[] { 127, 0, 0, 2 } );
+      DnsRx Rx = ServerFixture.Udp( "www.recursion.test", QT.A, Rd: true );
+      Assert.Equal( "192.0.2.7", BA.DotDec( Rx.Section[0].Single().D.Bytes ) );
+      int Sent = Cache.TotalQuerySent;
+      Rx = ServerFixture.Udp( "www.recursion.test", QT.A, Rd: true ); // From the cache: no query sent.
+      Assert.Equal( "192.0.2.7", BA.DotDec( Rx.Section[0].Single().D.Bytes ) );
+      Assert.Equal( Sent, Cache.TotalQuerySent );
+    }
+  }
 
   [Fact]
   public void SpoofedDataIsNotAcceptedAndMatchingResponsesConverge()
