@@ -23,6 +23,8 @@ public class AuthoritativeTests
     Assert.True( R.F.AA );
     Assert.Equal( RC.Ok, R.F.Rcode );
     Assert.Equal( "192.0.2.10", A( R.Section[0].Single() ) );
+    int Answer = 12 + "www.example.test".Length + 2 + 4;
+    Assert.Equal( new byte[] { 0xC0, 12 }, R.Buffer.Skip( Answer ).Take( 2 ) ); // The owner points at the question.
   }
 
   [Fact]
