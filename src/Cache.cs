@@ -41,6 +41,7 @@ static class Cache
   { Stopping = false;
     SetClock();
     Log( "Starting in " + Directory.GetCurrentDirectory() );
+    Crypt.Start();
     bool Signing = false;
     lock ( Workers )
     { foreach ( string Line in File.ReadAllLines( SettingsFile ) )
