@@ -1,9 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Net;
-using NaCl;
+using System.Threading;
 
 // QRP requests go through Cache.Respond in the port-53 tunnel; the replies are caught at the outer header.
+[Collection( "Server" )]
 public class QrpTests
 {
   class Catch : UdpHeader
@@ -18,23 +19,22 @@ public class QrpTests
     return d;
   }
 
-  static Domain Zone = Name( "qrp.test" ), Big = Name( "big.qrp.test" );
+  static Domain Zone = Name( "qrp.test" ), Big = Name( "big.qrp.test" ), Ns = Name( "ns.qrp.test" );
   static byte[] Token = Hashing.GetServerToken( new Catch().REP );
   static byte[] ID = Enumerable.Repeat( (byte)7, 12 ).ToArray();
 
   static QrpTests()
-  { if ( Crypt.PublicKey == null ) Curve25519XSalsa20Poly1305.KeyPair( out Crypt.SecretKey, out Crypt.PublicKey );
-    DnsTx s = new DnsTx( 100 );
+  { DnsTx s = new DnsTx( 100 );
     s.Put16( 0 ); s.PutNameU( Zone ); s.PutNameU( Zone );
     for ( int i = 0; i < 5; i++ ) s.Put32( 300 );
     s.Ix = 0; s.Put16( s.Buffer.Length - 2 );
     DnsRx r = new DnsRx( 0 ); r.Buffer = s.Buffer; r.N = s.Buffer.Length; r.RRDataStart();
     TXT t = new TXT();
     for ( int i = 0; i < 16; i++ ) t.A.Add( Enumerable.Repeat( (byte)( 'a' + i ), 200 ).ToArray() );
-    Single soa = new SOA( r );
-    soa.TTL = t.TTL = 300;
+    Single soa = new SOA( r ), ns = new NS( Ns ), a = new A( 0x7f000001 );
+    soa.TTL = t.TTL = ns.TTL = a.TTL = 300;
     lock ( Cache.Workers )
-      Loader.LoadZone( Zone, new List<DnsRecord> { new DnsRecord( Zone, soa ), new DnsRecord( Big, t ) }, ZoneSource.UnsignedFile );
+      Loader.LoadZone( Zone, new List<DnsRecord> { new DnsRecord( Zone, soa ), new DnsRecord( Zone, ns ), new DnsRecord( Ns, a ), new DnsRecord( Big, t ) }, ZoneSource.UnsignedFile );
   }
 
   // Send a QRP packet in the tunnel; check the tunnel header of each reply and strip it.
@@ -138,5 +138,30 @@ public class QrpTests
 
     Q[Q.Length - 3] ^= 1;
     Assert.Empty( Send( Q ) );
+  }
+
+  class Waiter : Task
+  { public RC Rc = RC.Timeout; public List<string> Logs = new List<string>(); public ManualResetEventSlim Done = new ManualResetEventSlim();
+    public Waiter( QT T, Domain N ) : base( T, N ) { Mask = DCAT.W; }
+    public override void Go( RC Status ) { Rc = Status; Done.Set(); }
+    public override bool OkToContinue() { return true; }
+    public override bool Contains( QT T, Domain Q, DCAT M ) { return false; }
+    public override void Log( string s ) { Logs.Add( s ); }
+  }
+
+  // The name server of qrp.test (127.0.0.1, this server) has a QRP record from a DS of digest type 201: the big TXT set comes over QRP, in pages.
+  [Fact]
+  public void ResolvesThroughQrpNameServer()
+  { DS ds = new DS { Alg = Algorithm.NACL, DT = DigestType.QRP, Digest = Crypt.PublicKey.Concat( new byte[] { 0, 40 } ).ToArray(), Category = DCAT.Anchor };
+    ds.SetTTL( 300 );
+    Waiter W = new Waiter( QT.TXT, Big );
+    lock ( Cache.Workers )
+    { QRP.MakeFromDS( Ns, ds, null );
+      Cache.Recurse( QT.TXT, Big, W );
+    }
+    Assert.True( W.Done.Wait( 10000 ) );
+    Assert.Equal( RC.Ok, W.Rc );
+    Assert.Contains( W.Logs, l => l.Contains( "PR=QRP" ) );
+    Assert.Equal( RC.Ok, Big.Test( QT.TXT, DCAT.W ) );
   }
 }
