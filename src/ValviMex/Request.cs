@@ -385,7 +385,7 @@ namespace ValviMex
                     if (r.T != QT.SOA && r.D.Category != DCAT.SD)
                         Answers.Add(r);
                 }
-                Zone.Fetch(Answers, QT.SOA, DCAT.Apex);
+                Answers.L.Add(Answers.L[0]); // the closing SOA: Answers.Add would drop it as a duplicate
             } else
                 Rcode = RC.Refused;
             }
