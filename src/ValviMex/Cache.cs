@@ -57,6 +57,7 @@ namespace ValviMex
                 Mr.Go(ErrorCode);
             } else
                 Mr.ProcessResult(Rx, this);
+            if (T == QT.AXFR && !Mr.Finished) { GotResponse = false; return; } // more messages of the transfer follow
             Mr = null;
             Name = null;
             Case = null;
