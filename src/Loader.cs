@@ -77,7 +77,7 @@ class Loader
                 {
                 if (D == Zone)
                     {
-                    if (T==QT.DS) Drop = true;
+                    if (T==QT.DS && (Owner==Zone || ((DS)Values[0]).DT != DigestType.QRP)) Drop = true;    // a QRP key may stand at a name server's name
                     break;
                     }
                 if (D == null)
