@@ -158,7 +158,8 @@ class RSA_PrivateKey
     if (m2 < m1)
       m2 += q;
     vlong Answer = m1 + p * ((m2 - m1) * u % q);
-    return (byte[])Answer;
+    byte[] S = (byte[])Answer;
+    return BA.Concat(new byte[(n.Bits() + 7) / 8 - S.Length], S);  // As long as the modulus (RFC 8017 8.2.1).
   }
 
   // Generate the "Public Key" as per RFC3110
