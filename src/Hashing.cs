@@ -84,7 +84,7 @@ class Hashing
         sp -= 5;
       }
     }
-    while (op < ilen)
+    while (op < olen)
       o[op++] = (byte)'=';
 
     return o;
