@@ -310,7 +310,7 @@ namespace ValviMex
                     DoReferralNsec(p, Referral);
                 } else if (Rcode == RC.NoData && p == null && Name.NoData /* avoid NODATA as ent because bad servers will give NODATA as ENT instead of nxdomain*/)
                     PutNsec(p, Name, true); // Type mismatch
-                else if (Rcode == RC.NameError || (p == null && Name.NoData)) {
+                else if (Rcode == RC.NameError || (p != null && Name.NxDomain)) {
                     Domain closest = Name;
                     Domain closer = null;
                     while (closest.NxDomain) {
