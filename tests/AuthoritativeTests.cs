@@ -23,6 +23,8 @@ public class AuthoritativeTests
     Assert.True( R.F.AA );
     Assert.Equal( RC.Ok, R.F.Rcode );
     Assert.Equal( "192.0.2.10", A( R.Section[0].Single() ) );
+    int Answer = 12 + "www.example.test".Length + 2 + 4;
+    Assert.Equal( new byte[] { 0xC0, 12 }, R.Buffer.Skip( Answer ).Take( 2 ) ); // The owner points at the question.
   }
 
   [Fact]
@@ -48,7 +50,7 @@ public class AuthoritativeTests
   { DnsRx W = ServerFixture.Udp( "any.wild.example.test", QT.A );
     Assert.Equal( "any.wild.example.test", W.Section[0].Single().Name.ToString() );
     DnsRx C = ServerFixture.Udp( "web.example.test", QT.A, Rd: true );
-    Assert.Equal( new[] { QT.CNAME, QT.A }, C.Section[0].Select( r => r.T ) );
+    Assert.Equal( new[] { QT.CNAME, QT.A }, C.Section[0].Select( r => r.T ).ToArray() );
     DnsRx Ref = ServerFixture.Udp( "host.sub.example.test", QT.A );
     Assert.False( Ref.F.AA );
     Assert.Equal( QT.NS, Ref.Section[1].Single().T );
