@@ -4,10 +4,10 @@ using System.Collections.Generic;
 // Finds probable primes for RSA keys: a sieve over a window of candidates by the small primes,
 // then Fermat tests ( Montgomery exponentiation ) on the candidates the sieve leaves.
 class PrimeFactory
-{ const int Limit = 1 << 14;  // Sieve by the primes below this.
+{ const int Limit = 1 << 20;  // Sieve by the primes below this.
   const int Window = 4096;    // Candidates sieved at a time.
   static int[] SmallPrimes;
-  static int[] Bases = { 2, 3, 5, 7 };
+  static int[] Bases = { 2, 3 };
 
   public PrimeFactory()
   { if ( SmallPrimes != null ) return;
@@ -15,7 +15,7 @@ class PrimeFactory
     List<int> P = new List<int>();
     for ( int i = 2; i < Limit; i++ ) if ( !Composite[i] )
     { P.Add( i );
-      for ( int j = i * i; j < Limit; j += i ) Composite[j] = true;
+      for ( long j = (long)i * i; j < Limit; j += i ) Composite[j] = true;
     }
     SmallPrimes = P.ToArray();
   }

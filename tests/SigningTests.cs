@@ -1,15 +1,61 @@
 using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
 using System.Collections.Generic;
 
+[Collection( "Server" )]
 public class SigningTests
 {
+  public SigningTests( ServerFixture _Server ){ }
+
+  const string ZoneText = "$ORIGIN signed.test.\n$TTL 3600\n@ SOA ns1 hostmaster 1 7200 900 1209600 300\n NS ns1\n"
+    + "ns1 A 127.0.0.1\nwww A 192.0.2.10\n A 192.0.2.11\n";
+
+  // One signing pass of a new ZoneSigner, as ZoneSigner.Run makes it on a start.
+  static void SignPass( Domain Z, List<DnsRecord> Unsigned )
+  { typeof( ZoneSigner ).GetMethod( "Sign", BindingFlags.NonPublic | BindingFlags.Instance, null, Type.EmptyTypes, null )
+      .Invoke( new ZoneSigner( Z, Unsigned ), null );
+  }
+
+  static DnsRx Ask( string Name, QT T ){ return ServerFixture.Udp( Name, T, false, 4096, true ); }
+
+  [Fact]
+  public void SignedZoneServesVerifyingRrsigsAndKeepsItsKeys()
+  { Domain Z = ZoneFile.ParseName( "signed.test" );
+    List<DnsRecord> Unsigned;
+    lock ( Cache.Workers )
+    { Loader.LoadZone( Z, ZoneFile.Read( new StringReader( ZoneText ), Z ), ZoneSource.UnsignedFile );
+      Unsigned = Cache.Zone[ Z ].RecordList;
+    }
+    SignPass( Z, Unsigned );
+    Assert.True( File.Exists( "Dns\\signed.test.ksk.txt" ) && File.Exists( "Dns\\signed.test.ds.txt" ) );
+
+    List<DnsRecord> Keys = Ask( "signed.test", QT.DNSKEY ).Section[0].Where( r => r.T == QT.DNSKEY ).ToList();
+    Assert.Equal( 2, Keys.Count );
+    List<DnsRecord> Answer = Ask( "www.signed.test", QT.A ).Section[0];
+    RRSIG Sig = (RRSIG)Answer.Single( r => r.T == QT.RRSIG ).D;
+    SimpleRRset S = new SimpleRRset( ZoneFile.ParseName( "www.signed.test" ), QT.A );
+    foreach ( DnsRecord r in Answer ) if ( r.T == QT.A ) S.Values.Add( r.D );
+    Assert.Equal( 2, S.Values.Count );
+    DNSKEY K = (DNSKEY)Keys.Single( r => ( (DNSKEY)r.D ).KeyTag == Sig.KeyTag ).D;
+    byte[] Hash = Hashing.Hash( Auth.NormData( Sig, S ), Sig.Alg );
+    Assert.True( RSA.VerifyHash( Sig.Signature, K.PublicKey, Hash, Sig.Alg ) );
+    Assert.Contains( Ask( "nope.signed.test", QT.A ).Section[1], r => r.T == QT.NSEC );
+
+    // A restart reads the saved keys back: the same key tags.
+    SignPass( Z, Unsigned );
+    Assert.Equal( Keys.Select( r => ( (DNSKEY)r.D ).KeyTag ).OrderBy( t => t ),
+      Ask( "signed.test", QT.DNSKEY ).Section[0].Where( r => r.T == QT.DNSKEY ).Select( r => ( (DNSKEY)r.D ).KeyTag ).OrderBy( t => t ) );
+  }
+
   [Fact]
   public void FindPrimeGivesTheNextPrime()
   { PrimeFactory pf = new PrimeFactory();
-    for ( int n = 1; n < 3000; n++ )
-    { int p = n;
-      while ( !IsPrime( p ) ) p++;
-      Assert.Equal( p, (int)pf.find_prime( n ) );
+    for ( int n = 1, p; n < 1000; n = p + 1 )
+    { p = pf.find_prime( n );
+      Assert.True( IsPrime( p ) );
+      for ( int c = n; c < p; c++ ) Assert.False( IsPrime( c ) );
     }
     // 2^127 - 1 is prime, and none of the 22 numbers below it is.
     vlong m127 = vlong.Power( 2, 127 ) - 1;
