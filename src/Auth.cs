@@ -173,7 +173,7 @@ static AS FindTrustAnchor(Domain Name,out Domain Anchor)
 { // return Anchor to zone entry.
   Anchor=Name;
   while (true)
-  { RC rc=Anchor.Test(QT.DS,DCAT.ANY);
+  { RC rc=Anchor.Test(QT.DS,DCAT.Anchor);
     if (rc==RC.Ok) return AS.Secure;
     ZoneInfo zi=Cache.Zone[Anchor];
     if (zi!=null)
@@ -256,7 +256,7 @@ public static AS CheckRRset(Domain Name, QT T, RecordList Section, FullRequest E
  E.Log("Checking RRset ["+Name+" "+T+"] Anchor="+Anchor+" Prove Insecurity="+ProveInsecurity);
  rs=AS.Insecure;
  foreach(DnsRecord rs2 in Section.L) // rs2 = Records in Section
-  if (rs2.Name==Name && rs2.T==QT.RRSIG)
+  if (rs2.Name==Name && rs2.T==QT.RRSIG && ((RRSIG)rs2.D).TypeCovered==T)
   { rs=CheckSignature(rs2.Name,(RRSIG)rs2.D,Section,Anchor,E);
     if (rs!=AS.Insecure) break;
   }
