@@ -93,6 +93,7 @@ class NSEC3 : NSEC3PARAM, NSECX
   public NSEC3( NSEC3PARAM p, Domain _NextName, List<QT> TL ) : base( p )
   {
     Hash = Hashing.FromBase32( p, _NextName.L );
+    if ( TL != null && TL.Exists( t => t != QT.NS ) ) TL.Add( QT.RRSIG ); // Signed unless an insecure delegation (RFC 5155 7.1).
     TypeBitMap = TL == null ? new byte [0] : BitMap.Create( TL );
     Category = DCAT.Data;
     TTL = 86400;

@@ -95,6 +95,8 @@ public class SigningTests
     Domain H = Hashing.Hash( p, Domain.New( "a", Ex ), Ex );
     Assert.Equal( "35mthgpgcu1qg68fab165klnsnk3dpvl.example", H.ToString() );
     Assert.True( Hashing.Match( p, Domain.New( "a", Ex ), H ) );
+    Assert.True( new NSEC3( p, H, new List<QT> { QT.A } ).Test( QT.RRSIG ) );
+    Assert.False( new NSEC3( p, H, new List<QT> { QT.NS } ).Test( QT.RRSIG ) );
   }
 
   [Fact]
