@@ -123,11 +123,12 @@ class QrpListener : UdpListener
   {
     DnsTx Tx = new DnsTx(19);
     Tx.Put16((int)QRM.Setup);
-    Tx.PutBytes(H.ID);
+    if (!H.Encrypt)  // An encrypted reply carries the ID outside the box.
+      Tx.PutBytes(H.ID);
     byte[] Token = Hashing.GetServerToken(H.REP);
     Tx.PutBytes(Token);
     Tx.Put8((byte)H.Status);
-    EncryptAndSendResponse(Tx.Buffer, H);
+    EncryptAndSendResponse(Tx.TrimBuffer(), H);
   }
 
   public override void SendResponse(ExternalRequest E, Header _H)
