@@ -59,8 +59,8 @@ static class Cache
             Signing = true;
             break;
           case "slave":
-            string Saved = @"dns\" + Loader.SlaveFilename( Name );
-            if ( SafeFile.OpenText( Saved ) != null ) Loader.LoadZone( Name, ReadZoneFile( Saved, Name ), ZoneSource.AXFR );
+            StreamReader Saved = SafeFile.OpenText( @"dns\" + Loader.SlaveFilename( Name ) );
+            if ( Saved != null ) using ( Saved ) Loader.LoadZone( Name, ZoneFile.Read( Saved, Name ), ZoneSource.AXFR );
             new Axfr( Name );
             break;
           case "roothints":
