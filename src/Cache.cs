@@ -53,9 +53,9 @@ static class Cache
             Loader.LoadZone( Name, ReadZoneFile( W[2], Name ), ZoneSource.UnsignedFile );
             break;
           case "sign":
-            List<DnsRecord> Records = Cache.Zone[ Name ] == null ? null : Cache.Zone[ Name ].RecordList;
-            if ( Records == null ) { LogError( "sign: no zone " + Name ); break; }
-            new ZoneSigner( Name, Records );
+            ZoneInfo Z = Zone[ Name ];
+            if ( Z == null ) { LogError( "sign: no zone " + Name ); break; }
+            new ZoneSigner( Name, Z.RecordList );
             Signing = true;
             break;
           case "slave":
