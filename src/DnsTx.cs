@@ -9,6 +9,7 @@ sealed class DnsTx
   public int Ix;
   public bool Canon;              // Canonical form (RFC 4034 6.2): no compression, and RRSIG without its signature.
   public bool CanOverflow = true; // False: the response is paged by the caller, so it is neither truncated nor flagged TC.
+  bool Grows;                     // The buffer grows as the message needs: the scratch message of a paged response.
 
   Dictionary<Domain,int> Names;   // Compression targets, only while writing a message.
   int Base;                       // Where the message (its ID) starts.
@@ -53,7 +54,7 @@ sealed class DnsTx
     return b;
   }
 
-  public void Put8( byte b ){ Buffer[ Ix++ ] = b; }
+  public void Put8( byte b ){ Room( 1 ); Buffer[ Ix++ ] = b; }
   public void Put16( int x ){ Put8( (byte)( x >> 8 ) ); Put8( (byte)x ); }
   public void Put24( int x ){ Put8( (byte)( x >> 16 ) ); Put16( x ); }
   public void Put32( int x ){ Put16( x >> 16 ); Put16( x ); }
@@ -68,8 +69,13 @@ sealed class DnsTx
 
   public void PutString( byte[] b ){ PutBytes( b, null ); }
 
+  void Room( int n )
+  { if ( Grows && Ix + n > Buffer.Length ) Array.Resize( ref Buffer, 2 * Buffer.Length + n );
+  }
+
   public void PutSlice( byte[] b, int Offset, int Length )
-  { System.Buffer.BlockCopy( b, Offset, Buffer, Ix, Length );
+  { Room( Length );
+    System.Buffer.BlockCopy( b, Offset, Buffer, Ix, Length );
     Ix += Length;
   }
 
@@ -114,6 +120,7 @@ sealed class DnsTx
   { int skip = E.H.Write( this );
     int Prefix = Ix;
     DnsTx M = new DnsTx( 65537 );
+    M.Grows = !CanOverflow;
     M.PutMessage( E, false );
     if ( CanOverflow && Prefix + M.Ix - 2 - skip > Buffer.Length )
     { M = new DnsTx( 65537 );

@@ -74,7 +74,7 @@ class QRP_Query
     int PageSize = Rx.Read16();
     AssemblyBuffer AB = Sq.AB;
     if ( AB == null || AB.Cookie != Cookie )
-      Sq.AB = AB = new AssemblyBuffer( S, Cookie, PageSize, Size, FirstPage + Count );
+      Sq.AB = AB = new AssemblyBuffer( S, Cookie, PageSize, Size );
     AB.Put( Page, Rx.Buffer, Start, End - Start );
     if ( AB.Complete )
     { S.EndSession();
@@ -82,17 +82,49 @@ class QRP_Query
       return true;
     }
     if ( ++Received < Count ) return false;
-    AB.Ask( Sq, AB.Asked );
+    AB.Ask( Sq, FirstPage + Count );   // The server sends at most 8 pages a request, and says how many.
     return true;
   }
 }
 
+// What one link (a local address) carries, measured while a session is active: how fast the pages of an answer
+// arrive, and the round trip from a query to its first packet; from these the pages to ask for at once.
 class QRP_LinkInfo
 { public int ServerToken;
-  public void StartSession(){ }
-  public void EndSession(){ }
-  public byte GetMaxInFlight(){ return 4; }
-  public void RecordPacket( QRP_Query Q, int Bytes ){ }
+  bool Active;
+  QRP_Query Last;     // The query of the packet before: a packet of another query, or one a round trip later, starts an answer.
+  long LastTicks;
+  long RoundTrip;     // Ticks, smoothed.
+  long GapTicks, GapBytes;  // Between the packets of an answer: the time, and the bytes that came in it.
+  int PageBytes;      // The largest packet seen.
+
+  public void StartSession(){ Active = true; Last = null; }
+
+  public void EndSession(){ Active = false; }
+
+  // The pages that fill the link for one round trip: 4 until something has been measured, else 1 to 255.
+  public byte GetMaxInFlight()
+  { if ( RoundTrip == 0 || GapBytes == 0 ) return 4;
+    double n = (double)GapBytes / ( GapTicks > 0 ? GapTicks : 1 ) * RoundTrip / PageBytes;
+    return (byte)( n < 1 ? 1 : n > 255 ? 255 : n );
+  }
+
+  public void RecordPacket( QRP_Query Q, int Bytes )
+  { if ( !Active ) return;
+    long Now = DateTime.Now.Ticks;
+    if ( Q != Last || Now - LastTicks >= RoundTrip )
+    { long Rtt = Now - Q.StartTicks;
+      if ( Rtt < 1 ) Rtt = 1;
+      RoundTrip = RoundTrip == 0 ? Rtt : ( 7 * RoundTrip + Rtt ) / 8;
+    }
+    else
+    { GapTicks += Now - LastTicks;
+      GapBytes += Bytes;
+    }
+    if ( Bytes > PageBytes ) PageBytes = Bytes;
+    Last = Q;
+    LastTicks = Now;
+  }
 }
 
 // Collects the pages of a multi-page answer: the message goes at offset 2, as DnsRx.Parse2 expects it.
@@ -100,13 +132,12 @@ class AssemblyBuffer
 { public ulong Cookie;
   public int PageSize;
   public DnsRx Rx;
-  public int Asked;     // Pages below this have been asked for.
   QRP_Sock S;
   bool[] Got;
   int Have, Seen;
 
-  public AssemblyBuffer( QRP_Sock _S, ulong _Cookie, int _PageSize, int Size, int _Asked )
-  { S = _S; Cookie = _Cookie; PageSize = _PageSize; Asked = _Asked;
+  public AssemblyBuffer( QRP_Sock _S, ulong _Cookie, int _PageSize, int Size )
+  { S = _S; Cookie = _Cookie; PageSize = _PageSize;
     Rx = new DnsRx( 2 + Size );
     Rx.N = 2 + Size;
     Rx.Ix = 2;
@@ -131,7 +162,6 @@ class AssemblyBuffer
     byte Max = S.LinkInfo.GetMaxInFlight();
     if ( n > Max ) n = Max;
     S.FollowUp( Sq, First, (byte)n );
-    if ( First + n > Asked ) Asked = First + n;
   }
 
   // On a timeout: ask again from the first missing page.

@@ -43,6 +43,17 @@ public class AxfrTests
     Assert.True( File.Exists( @"dns\axfr.test.axfr" ) );
   }
 
+  // An answer longer than 64 KB is paged over QRP like any other.
+  [Fact]
+  public void ZoneOfThousandsOfRecordsIsTransferred()
+  { Domain Z = ZoneFile.ParseName( "big.test" );
+    System.Text.StringBuilder Rest = new System.Text.StringBuilder();
+    for ( int i = 0; i < 5000; i++ ) Rest.Append( "b" + i + " A 10.0." + ( i >> 8 ) + "." + ( i & 255 ) + "\n" );
+    Transfer( Z, Records( "big.test", "204 201 " + Key( 40 ), Rest.ToString() ) );
+    Assert.Equal( ZoneSource.AXFR, Cache.Zone[ Z ].Source );
+    Assert.Equal( 5004, Cache.Zone[ Z ].RecordList.Count );
+  }
+
   // A plain QRP client (algorithm NULL, here through the port-53 tunnel) shows no key: refused, tried again after RETRY.
   [Fact]
   public void RefusedTransferIsTriedAgainAfterRetry()

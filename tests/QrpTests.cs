@@ -98,7 +98,7 @@ public class QrpTests
       Assert.Equal( ID, R.ReadBytes( 12 ) );
       int Start = R.Ix; R.Ix = R.N - 18;
       int Size = R.Read32(); ulong Cookie = R.Read64(); R.Read8(); int Num = R.Read24(); int PageSize = R.Read16();
-      if ( AB == null ) AB = new AssemblyBuffer( null, Cookie, PageSize, Size, 2 );
+      if ( AB == null ) AB = new AssemblyBuffer( null, Cookie, PageSize, Size );
       AB.Put( Num, R.Buffer, Start, R.N - 18 - Start );
       return Num;
     }
@@ -138,6 +138,23 @@ public class QrpTests
 
     Q[Q.Length - 3] ^= 1;
     Assert.Empty( Send( Q ) );
+  }
+
+  // Pages asked at once fill one round trip at the measured rate: 4 before a measure (packets outside a session are not one),
+  // 255 at most when pages come together a second after the query, few when they come a third of a round trip apart.
+  [Fact]
+  public void MaxInFlightFollowsWhatTheLinkCarries()
+  { QRP_LinkInfo Fast = new QRP_LinkInfo(), Slow = new QRP_LinkInfo();
+    QRP_Query Q = new QRP_Query( null, 0, 0 );
+    Q.StartTicks -= 10000000L;
+    for ( int i = 0; i < 3; i++ ) Fast.RecordPacket( Q, 1400 );
+    Assert.Equal( 4, Fast.GetMaxInFlight() );
+    Fast.StartSession();
+    for ( int i = 0; i < 3; i++ ) Fast.RecordPacket( Q, 1400 );
+    Assert.Equal( 255, Fast.GetMaxInFlight() );
+    Slow.StartSession();
+    for ( int i = 0; i < 3; i++ ) { Slow.RecordPacket( Q, 1400 ); Thread.Sleep( 300 ); }
+    Assert.InRange( Slow.GetMaxInFlight(), 1, 3 );
   }
 
   class Waiter : Task
