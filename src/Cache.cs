@@ -11,7 +11,7 @@ using System.Collections.Generic;
      sign NAME             sign the zone NAME (keys and DS in Dns\NAME.*.txt)
      slave NAME            copy the zone NAME by AXFR from the master named in its SOA
      roothints IP ...      addresses of the root name servers, for recursion
-     anchors FILE          trust anchors (DS or DNSKEY records) in zone file form
+     anchors FILE          trust anchors (DS records) in zone file form
    */
 
 static class Cache
@@ -76,14 +76,17 @@ static class Cache
       }
       Listener.Start();
     }
-    new Thread( TimerLoop ){ IsBackground = true }.Start();
-    if ( Signing ) new Thread( ZoneSigner.Run ){ IsBackground = true }.Start();
+    Thread T = new Thread( TimerLoop );
+    T.IsBackground = true;
+    T.Start();
+    if ( Signing ) { T = new Thread( ZoneSigner.Run ); T.IsBackground = true; T.Start(); }
     Log( "Started" );
     Tidyup();
   }
 
   static List<DnsRecord> ReadZoneFile( string Filename, Domain Origin )
-  { using ( StreamReader f = SafeFile.OpenText( Filename ) ?? File.OpenText( Filename ) )
+  { StreamReader Safe = SafeFile.OpenText( Filename );
+    using ( StreamReader f = Safe != null ? Safe : File.OpenText( Filename ) )
       return ZoneFile.Read( f, Origin );
   }
 

@@ -104,12 +104,15 @@ namespace GdnsLib
     readonly List<Value> Values = new List<Value>();
 
     public void AddConfidence( int V, int Entropy, Response R, LocalRRset L, bool Optional )
-    { Value X = Values.Find( x => x.V == V );
+    { Value X = null;
+      foreach ( Value x in Values ) if ( x.V == V ) X = x;
       if ( X == null ) { X = new Value(); X.V = V; Values.Add( X ); }
       X.Entropy += Entropy;
       if ( X.Waiting == null ) return; // Already confirmed.
       if ( R != null )
-      { X.Waiting.Add( new Vote{ R = R, L = L, Optional = Optional } );
+      { Vote W = new Vote();
+        W.R = R; W.L = L; W.Optional = Optional;
+        X.Waiting.Add( W );
         R.Unchecked++;
         if ( Optional ) R.UncheckedOptional++;
         if ( L != null ) L.Unchecked++;

@@ -66,7 +66,7 @@ internal abstract class Single : Data {
 
   bool Match(QT T) {
     QT t = GetT;
-    return t == T || T == QT.ANY
+    return t == T || T == QT.ANY && t != QT.QRP
       || T == QT.ANY_ADDRESS && (t == QT.A || t == QT.AAAA);
   }
 
@@ -152,7 +152,8 @@ internal sealed class Alt : Data {
   }
 
   public override Single Pick(QT T, DCAT Mask) {
-    return Newer.Pick(T, Mask) ?? Older.Pick(T, Mask);
+    Single s = Newer.Pick(T, Mask);
+    return s != null ? s : Older.Pick(T, Mask);
   }
 
   public override void Fetch(RecordList L, QT T, Domain Name, DCAT Category) {

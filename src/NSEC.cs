@@ -93,7 +93,9 @@ class NSEC3 : NSEC3PARAM, NSECX
   public NSEC3( NSEC3PARAM p, Domain _NextName, List<QT> TL ) : base( p )
   {
     Hash = Hashing.FromBase32( p, _NextName.L );
-    if ( TL != null && TL.Exists( t => t != QT.NS ) ) TL.Add( QT.RRSIG ); // Signed unless an insecure delegation (RFC 5155 7.1).
+    bool Signed = false;
+    if ( TL != null ) foreach ( QT t in TL ) if ( t != QT.NS ) Signed = true;
+    if ( Signed ) TL.Add( QT.RRSIG ); // Signed unless an insecure delegation (RFC 5155 7.1).
     TypeBitMap = TL == null ? new byte [0] : BitMap.Create( TL );
     Category = DCAT.Data;
     TTL = 86400;

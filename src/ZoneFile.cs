@@ -139,6 +139,7 @@ sealed class ZoneFile : DnsDataInput
   // A name relative to Origin unless it ends with a dot; @ is Origin.
   static Domain ParseName( string s, Domain Origin )
   { if ( s == "@" ) return Origin;
+    if ( s == "<root>." ) return Domain.Root;   // As Loader.SaveToFile writes the root.
     List<string> Labels = new List<string>();
     int Start = 0;
     for ( int i = 0; i < s.Length; i++ )

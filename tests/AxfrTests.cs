@@ -95,6 +95,14 @@ public class AxfrTests
     Assert.Equal( RC.Refused, Ask( Z, null ).F.Rcode );
   }
 
+  // The QRP record that the DS makes at a name server's name has no wire form: an ANY answer leaves it out.
+  [Fact]
+  public void AnyAtANameServerLeavesOutItsQrpRecord()
+  { lock ( Cache.Workers ) Loader.LoadZone( ZoneFile.ParseName( "any.test" ), Records( "any.test", "204 201 " + Key( 40 ), "" ), ZoneSource.UnsignedFile );
+    DnsRx R = ServerFixture.Udp( "ns.any.test", QT.ANY, false, 1232 );
+    Assert.Equal( new[] { QT.A, QT.DS }, R.Section[0].Select( r => r.T ).OrderBy( t => t ).ToArray() );
+  }
+
   sealed class Caller : Task
   { public RC Got = RC.NotFound;
     public Caller( QT T, Domain Name ) : base( T, Name ) { }

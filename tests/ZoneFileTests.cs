@@ -81,6 +81,7 @@ x       A       192.0.2.7
   [Fact]
   public void GenericFormWrittenBySaveToFileReadsBackEqual()
   { List<DnsRecord> L = ReadZone();
+    L.Add( new DnsRecord( Domain.Root, L[0].D ) );   // Written as <root>. (the saved copy of a slave of the root)
     Domain Origin = ZoneFile.ParseName( "zf.test" );
     string Old = Directory.GetCurrentDirectory();
     string Tmp = Path.Combine( Path.GetTempPath(), Path.GetRandomFileName() );
