@@ -141,17 +141,19 @@ public class QrpTests
   }
 
   // Pages asked at once fill one round trip at the measured rate: 4 before a measure (packets outside a session are not one),
-  // 255 at most when pages come together a second after the query, few when they come a third of a round trip apart.
+  // 255 at most when pages come together ten seconds after the query, few when they come a third of a round trip apart.
   [Fact]
   public void MaxInFlightFollowsWhatTheLinkCarries()
   { QRP_LinkInfo Fast = new QRP_LinkInfo(), Slow = new QRP_LinkInfo();
     QRP_Query Q = new QRP_Query( null, 0, 0 );
-    Q.StartTicks -= 10000000L;
+    Q.StartTicks -= 100000000L;
     for ( int i = 0; i < 3; i++ ) Fast.RecordPacket( Q, 1400 );
     Assert.Equal( 4, Fast.GetMaxInFlight() );
     Fast.StartSession();
     for ( int i = 0; i < 3; i++ ) Fast.RecordPacket( Q, 1400 );
     Assert.Equal( 255, Fast.GetMaxInFlight() );
+    Q = new QRP_Query( null, 0, 0 );
+    Q.StartTicks -= 10000000L;
     Slow.StartSession();
     for ( int i = 0; i < 3; i++ ) { Slow.RecordPacket( Q, 1400 ); Thread.Sleep( 300 ); }
     Assert.InRange( Slow.GetMaxInFlight(), 1, 3 );
