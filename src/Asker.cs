@@ -231,7 +231,7 @@ sealed class TCP_Sock : Sock16, IEquatable<TCP_Sock>
 
   void Listen()
   {
-    Socket.BeginReceive( Rx.Buffer, 0, 2, SocketFlags.None, new AsyncCallback( ReceiveCallback1 ), this );
+    Socket.BeginReceive( Rx.Buffer, Rx.N, 2 - Rx.N, SocketFlags.None, new AsyncCallback( ReceiveCallback1 ), this );
   }
 
   void Listen2()
@@ -248,7 +248,9 @@ sealed class TCP_Sock : Sock16, IEquatable<TCP_Sock>
       try
       {
         if ( Sock.Socket == null ) return;
-        Sock.Rx.N = Sock.Socket.EndReceive(ar);
+        int Got = Sock.Socket.EndReceive(ar);
+        Sock.Rx.N += Got;
+        if ( Got > 0 && Sock.Rx.N < 2 ) { Sock.Listen(); return; }
         Sock.Rx.Ix = 0;
         Expect = Sock.Rx.Read16();
         Sock.Rx.Buffer = new byte[Expect];
@@ -283,7 +285,8 @@ sealed class TCP_Sock : Sock16, IEquatable<TCP_Sock>
       {
         if ( Sock.Socket == null ) return;
         
-        Sock.Rx.N += Sock.Socket.EndReceive(ar);
+        int Got = Sock.Socket.EndReceive(ar);
+        Sock.Rx.N += Got;
         
         if ( Sock.Rx.N == Sock.Rx.Buffer.Length ) 
         {
@@ -292,8 +295,14 @@ sealed class TCP_Sock : Sock16, IEquatable<TCP_Sock>
           if ( sq != null ) // Should always be non-null.
           {
             sq.ProcessResponse( RC.Ok, Sock.Rx );
+            if ( sq.T != QT.AXFR || sq.Mr == null ) Sock.Active.Remove( Key ); // The messages of a transfer share the query's ID.
           }
+          Sock.Rx.N = 0;
           Sock.Listen();
+        }
+        else if ( Got == 0 )
+        {
+          Sock.Close();
         }
         else
         {
@@ -387,6 +396,7 @@ sealed class UDP_Sock : Sock16, IEquatable<UDP_Sock>
         sq = S.Active[Key];
         if ( sq != null )
         {
+          S.Active.Remove( Key );
           sq.ProcessResponse( RC.Ok, Rx );
         }
         else

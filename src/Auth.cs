@@ -81,11 +81,13 @@ static AS Validate(Domain Name,RRSIG Sig,RecordList Section,RecordList Keys,Full
  return Sig.Status;
 }
 static AS ValidCached(Domain Name,QT T,RecordList Sigs)
-{ foreach(DnsRecord rs in Sigs.L) if (rs.Name==Name && rs.T==QT.RRSIG)
+{ AS r=AS.Insecure;
+  foreach(DnsRecord rs in Sigs.L) if (rs.Name==Name && rs.T==QT.RRSIG)
     { RRSIG sig=(RRSIG)rs.D;
-      if (sig.TypeCovered==T && sig.Status!=AS.Insecure) return sig.Status;
+      if (sig.TypeCovered==T && sig.Status!=AS.Insecure) r=sig.Status;
+      if (r==AS.Secure) break;
     }
-  return AS.Insecure;
+  return r;
 }
 
 static AS Load(Domain Name,QT T,FullRequest E)
@@ -147,8 +149,9 @@ static AS ValidateKeys(Domain Zone,Domain Anchor,FullRequest E, out RecordList K
     sr=AS.Insecure;
     foreach(DnsRecord rx in Sigs.L)
     { RRSIG sig=(RRSIG)rx.D;
-      if (ValidSig(Zone,sig,Anchor)) sr=Validate(Zone,sig,Keys,Keys,E);
-      if (sr!=AS.Insecure) break;
+      AS r=ValidSig(Zone,sig,Anchor) ? Validate(Zone,sig,Keys,Keys,E) : AS.Insecure;
+      if (r!=AS.Insecure) sr=r;
+      if (sr==AS.Secure) break;
     }
   }
   E.Log("ValidateKeys "+Zone+" => "+sr);
@@ -257,8 +260,9 @@ public static AS CheckRRset(Domain Name, QT T, RecordList Section, FullRequest E
  rs=AS.Insecure;
  foreach(DnsRecord rs2 in Section.L) // rs2 = Records in Section
   if (rs2.Name==Name && rs2.T==QT.RRSIG && ((RRSIG)rs2.D).TypeCovered==T)
-  { rs=CheckSignature(rs2.Name,(RRSIG)rs2.D,Section,Anchor,E);
-    if (rs!=AS.Insecure) break;
+  { AS r=CheckSignature(rs2.Name,(RRSIG)rs2.D,Section,Anchor,E);
+    if (r!=AS.Insecure) rs=r;
+    if (rs==AS.Secure || rs==AS.Pending) break;
   }
  if (rs==AS.Insecure && ProveInsecurity)
  { rs=CheckInsecure(Name,Anchor,E);

@@ -8,7 +8,7 @@ class Hashing
   static SHA1Managed SHA1 = new SHA1Managed();
   static SHA256Managed SHA256 = new SHA256Managed();
   static SHA512Managed SHA512 = new SHA512Managed();
-  static byte[] ServerTokenSecret = Random.Bytes(4);
+  static byte[] ServerTokenSecret = Random.Bytes(32);
 
   public static byte[] GetServerToken(EndPoint Client)
   {

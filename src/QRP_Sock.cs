@@ -126,8 +126,11 @@ class QRP_Sock : Sock, IEquatable<QRP_Sock>
         if (S.Socket == null)
           return;
         DnsRx Rx = S.SRx;
-        Rx.N = S.Socket.EndReceive(ar);
+        SocketError Error;
+        Rx.N = S.Socket.EndReceive(ar, out Error);
         S.Listen();
+        if (Error != SocketError.Success)
+          throw new SocketException((int)Error);
         if (S.Tunnel)
           Rx.Ix += 27;
         QRM M = (QRM)Rx.Read16();

@@ -97,7 +97,7 @@ class RSA_PrivateKey
   static PrimeFactory pf;
   
 
-  // Generate an N bit RSA private key.
+  // Generate an RSA private key of N bytes (two primes of N / 2 bytes).
   public RSA_PrivateKey(int N)
   {
     if (pf == null)

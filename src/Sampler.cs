@@ -13,7 +13,7 @@ struct Sampler
   { int d = Cache.Clock - OldClock;
     if ( d > N ) d = N;
     while ( d-- > 0 )
-    { Rate -= A[Ix]; Ix += 1; if ( Ix == N ) Ix = 0; A[Ix] = 0;
+    { Ix += 1; if ( Ix == N ) Ix = 0; Rate -= A[Ix]; A[Ix] = 0;
     }
     OldClock = Cache.Clock;
     A[Ix] += 1;

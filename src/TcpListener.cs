@@ -95,7 +95,7 @@ sealed class TcpListener : Listener
 
     void Receive()       // must have the TcpListeners lock
         {   
-        int Space = PacketLength==0 ? 2 : Rx.Buffer.Length-Rx.N;
+        int Space = PacketLength==0 ? 2-Rx.N : Rx.Buffer.Length-Rx.N;
         Socket.BeginReceive(Rx.Buffer, Rx.N , Space , SocketFlags.None ,new AsyncCallback(ReceiveCallback), this);
         }
         
@@ -116,12 +116,13 @@ sealed class TcpListener : Listener
             }
         try
             {
-            Rx.N += Socket.EndReceive(ar);                                            
-            if (Rx.N == 0)
+            int Got = Socket.EndReceive(ar);
+            Rx.N += Got;
+            if (Got == 0)
                 {
                 return;
                 }           
-            if (PacketLength==0)
+            if (PacketLength==0 && Rx.N==2)
                 {
                 Rx.Ix = 0;
                 PacketLength = Rx.Read16();

@@ -689,7 +689,7 @@ internal sealed class Domain {
 
 
   public RecordList Fetch(QT T) {
-    DCAT Category = D.GetBest(T, DCAT.ANY);
+    DCAT Category = D == null ? DCAT.Null : D.GetBest(T, DCAT.ANY);
     return Fetch(T, Category);
   }
 

@@ -34,10 +34,12 @@ sealed class BigSet<BT> : IEnumerable<BT>
   }
 
   public void Remove( BT Key )
-  { Count -= 1;
-    uint h = (uint)Eq.GetHashCode( Key );
+  { uint h = (uint)Eq.GetHashCode( Key );
     Set<BT> s = A[ h & (Slots-1) ];
+    if ( s == null ) return;
+    int n = s.Count;
     s.Remove( Key );
+    Count -= n - s.Count;
   }
 
   public IEnumerator<BT> GetEnumerator()
@@ -137,6 +139,7 @@ sealed class BigMap< KT, BT >
     }
     set
     { Pair p = new Pair( K, value );
+      S.Remove( p );
       p = S[ p ];
     }
   }

@@ -135,10 +135,10 @@ class ZoneSigner
     return ActiveKey;
   }
 
-  CDS SaveDS( Domain Zone, DNSKEY k )
+  CDS SaveDS( Domain Zone, DNSKEY k, bool First )
   { CDS ds = new CDS( Zone, k );
     string Filename = "Dns\\" + Zone + ".ds.txt";
-    StreamWriter f = SafeFile.CreateText( Filename );
+    StreamWriter f = First ? SafeFile.CreateText( Filename ) : File.AppendText( Filename );
     bool ok = false;
     try
     { f.WriteLine( Zone.ToString() + ". DS " +ds.KeyTag + " " + (int)ds.Alg + " " + (int)ds.DT + " " + BA.Hex(ds.Digest) );
@@ -197,7 +197,7 @@ class ZoneSigner
    KSet.Values.Add( ActiveKsk.Pub );
    foreach ( Key k in Zsks ) KSet.Values.Add( k.Pub );
 
-   foreach ( Key k in Ksks ) DSS.Values.Add( SaveDS( Zone, k.Pub ) );
+   foreach ( Key k in Ksks ) DSS.Values.Add( SaveDS( Zone, k.Pub, k == Ksks[0] ) );
    int DSTTL = DSS.Values[0].TTL;
    foreach ( Single v in DSS.Values ) v.TTL = DSTTL;
 

@@ -320,6 +320,7 @@ sealed class vlong {
 		b = (T > x) ? 1U : 0U;
 	    }
 	}
+	Norm();
     }
 
     public void Shr (int x) {

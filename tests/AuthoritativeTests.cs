@@ -1,5 +1,8 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Sockets;
+using System.Threading;
 
 [Collection( "Server" )]
 public class AuthoritativeTests
@@ -32,6 +35,31 @@ public class AuthoritativeTests
   { DnsRx[] R = ServerFixture.Tcp( QT.A, "www.example.test", "mail.example.test" );
     Assert.Equal( "192.0.2.10", A( R[0].Section[0].Single() ) );
     Assert.Equal( "192.0.2.25", A( R[1].Section[0].Single() ) );
+  }
+
+  // The length may come apart from its second byte; a client that closes in the middle of a message leaves no busy loop behind.
+  [Fact]
+  public void TcpLengthInTwoSegmentsAndCloseInsideAMessage()
+  { byte[] Q = ServerFixture.Query( "www.example.test", QT.A );
+    using ( TcpClient C = new TcpClient( "127.0.0.1", 53 ) )
+    { C.NoDelay = true;
+      NetworkStream S = C.GetStream();
+      S.ReadTimeout = 5000;
+      S.Write( new byte[] { 0 }, 0, 1 );
+      Thread.Sleep( 300 );
+      S.Write( new byte[] { (byte)Q.Length }.Concat( Q ).ToArray(), 0, Q.Length + 1 );
+      byte[] B = new byte[ 512 ];
+      int n = S.Read( B, 0, B.Length );
+      Assert.Equal( "192.0.2.10", A( ServerFixture.Parse( B.Skip( 2 ).ToArray(), n - 2 ).Section[0].Single() ) );
+    }
+    using ( TcpClient C = new TcpClient( "127.0.0.1", 53 ) )
+    { C.GetStream().Write( new byte[] { 0, (byte)Q.Length }.Concat( Q.Take( 5 ) ).ToArray(), 0, 7 );
+      C.Client.Shutdown( SocketShutdown.Send );
+      Thread.Sleep( 300 );
+      System.TimeSpan Cpu = Process.GetCurrentProcess().TotalProcessorTime;
+      Thread.Sleep( 1000 );
+      Assert.InRange( ( Process.GetCurrentProcess().TotalProcessorTime - Cpu ).TotalSeconds, 0, 0.5 );
+    }
   }
 
   [Fact]

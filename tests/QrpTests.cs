@@ -1,6 +1,9 @@
+using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 
 // QRP requests go through Cache.Respond in the port-53 tunnel; the replies are caught at the outer header.
@@ -182,5 +185,32 @@ public class QrpTests
     Assert.Equal( RC.Ok, W.Rc );
     Assert.Contains( W.Logs, l => l.Contains( "PR=QRP" ) );
     Assert.Equal( RC.Ok, Big.Test( QT.TXT, DCAT.W ) );
+  }
+
+  // far.test's name server 127.0.0.3 has QRP on port 4040, where nothing answers at first (port unreachable);
+  // then a relay there passes packets to this server's port 40, and the query is answered when it is sent again.
+  [Fact]
+  public void ClientStillReceivesAfterAPortUnreachable()
+  { Domain Far = Name( "far.test" ), Www = Name( "www.far.test" );
+    DS ds = new DS { Alg = Algorithm.NULL, DT = DigestType.QRP, Digest = Crypt.PublicKey.Concat( new byte[] { 4040 >> 8, 4040 & 255 } ).ToArray(), Category = DCAT.Anchor };
+    ds.SetTTL( 300 );
+    Waiter W = new Waiter( QT.A, Www );
+    lock ( Cache.Workers )
+    { Loader.LoadZone( Far, ZoneFile.Read( new StringReader( "$TTL 300\n@ SOA ns hostmaster 1 7200 900 1209600 300\n@ NS ns\nns A 127.0.0.3\nwww A 192.0.2.44\n" ), Far ), ZoneSource.UnsignedFile );
+      QRP.MakeFromDS( Name( "ns.far.test" ), ds, null );
+      Cache.Recurse( QT.A, Www, W );
+    }
+    Thread.Sleep( 300 );
+    using ( Socket Relay = new Socket( AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp ) )
+    using ( Socket Server = new Socket( AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp ) )
+    { Relay.Bind( new IPEndPoint( IPAddress.Parse( "127.0.0.3" ), 4040 ) );
+      Server.Connect( new IPEndPoint( IPAddress.Loopback, 40 ) );
+      EndPoint Client = new IPEndPoint( IPAddress.Any, 0 );
+      new Thread( () => { try { byte[] b = new byte[ 2000 ]; while ( true ) Server.Send( b, Relay.ReceiveFrom( b, ref Client ), SocketFlags.None ); } catch ( Exception ) { } } ){ IsBackground = true }.Start();
+      new Thread( () => { try { byte[] b = new byte[ 2000 ]; while ( true ) Relay.SendTo( b, Server.Receive( b ), SocketFlags.None, Client ); } catch ( Exception ) { } } ){ IsBackground = true }.Start();
+      Assert.True( W.Done.Wait( 10000 ) );
+    }
+    Assert.Equal( RC.Ok, W.Rc );
+    Assert.Equal( RC.Ok, Www.Test( QT.A, DCAT.W ) );
   }
 }

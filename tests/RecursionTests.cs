@@ -14,6 +14,7 @@ public class RecursionTests
 {
   sealed class Quiet : NameServer
   { public Quiet() : base( Domain.Root, Domain.New( "ns", Domain.Root ), 3600 ) { IP = new byte[] { 127, 0, 0, 77 }; }
+    public Quiet( IPAddress At ) : this() { IP = At.GetAddressBytes(); }
     public override byte[] Resolve( MergeRequest Mr ){ return null; }
   }
 
@@ -128,6 +129,64 @@ public class RecursionTests
       Assert.Equal( Ns, ( (NS)Zone.Pick( QT.NS, DCAT.ANY ) ).D );
       Assert.Equal( RC.Ok, Ns.Test( QT.A, DCAT.ANY ) );
       Assert.Equal( RC.NotFound, Evil.Test( QT.A, DCAT.ANY ) );
+    }
+  }
+
+  // An upstream over TCP on ::1 (the server holds TCP port 53 of every IPv4 address): its first answer comes with the length
+  // split over two segments, then the connection closes inside a message; the next query opens a new connection and is answered.
+  [Fact]
+  public void TcpAnswerWithASplitLengthAndACloseMidMessage()
+  { using ( Socket Up = new Socket( AddressFamily.InterNetworkV6, SocketType.Stream, ProtocolType.Tcp ) )
+    { Up.Bind( new IPEndPoint( IPAddress.IPv6Loopback, 53 ) );
+      Up.Listen( 2 );
+      new Thread( () =>
+      { try
+        { for ( int c = 0; c < 2; c++ )
+            using ( Socket C = Up.Accept() )
+            { C.NoDelay = true;
+              byte[] B = new byte[ 512 ];
+              int n = C.Receive( B ), q = 14;
+              while ( B[q] != 0 ) q += B[q] + 1;
+              q += 5;
+              byte[] R = new byte[ n + 16 ];
+              Array.Copy( B, R, q );
+              R[1] += 16; R[4] = 0x84; R[5] = 0; R[9] = 1;
+              new byte[] { 0xC0, 12, 0, 1, 0, 1, 0, 0, 14, 16, 0, 4, 192, 0, 2, 8 }.CopyTo( R, q );
+              Array.Copy( B, q, R, q + 16, n - q );
+              C.Send( R, 1, SocketFlags.None );
+              Thread.Sleep( 200 );
+              C.Send( R, 1, R.Length - 1, SocketFlags.None );
+              if ( c == 0 ) C.Send( new byte[] { 0, 100, 0, 7 } );
+            }
+        } catch ( Exception ) { }
+      } ){ IsBackground = true }.Start();
+      foreach ( string s in new[] { "one.tcp.test", "two.tcp.test" } )
+      { Domain N = Name( s );
+        Caller C = new Caller( QT.A, N );
+        lock ( Cache.Workers )
+        { MergeRequest M = new MergeRequest( new Quiet( IPAddress.IPv6Loopback ), QT.A, N, C );
+          M.NS.Protocol = TP.TCP;
+          new SimpleQuery( M );
+        }
+        for ( int i = 0; i < 20 && C.Got == RC.NotFound; i++ ) Thread.Sleep( 100 );
+        Assert.Equal( RC.Ok, C.Got );
+        Assert.Equal( RC.Ok, N.Test( QT.A, DCAT.W ) );
+        Thread.Sleep( 300 );
+      }
+    }
+  }
+
+  // Bad IDs are counted over the last ten seconds: one second later the two before still count.
+  [Fact]
+  public void BadIdRateCountsTheWholeWindow()
+  { lock ( Cache.Workers )
+    { int Bits = Cache.RequiredBits;
+      Sampler S = new Sampler( 0 );
+      Cache.SetClock(); S.Add(); S.Add();
+      Thread.Sleep( 1100 );
+      Cache.SetClock(); S.Add();
+      Cache.RequiredBits = Bits;
+      Assert.Equal( 3, S.Rate );
     }
   }
 

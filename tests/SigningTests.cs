@@ -62,6 +62,15 @@ public class SigningTests
     Assert.True( pf.find_prime( m127 - 22 ) == m127 );
   }
 
+  // Subtract of a larger number of as many digits: the result has no leading zero digit.
+  [Fact]
+  public void SubtractOfALargerNumberIsExact()
+  { vlong y = (vlong)new byte[] { 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff, 0xff };
+    y.Subtract( (vlong)new byte[] { 1, 0, 0, 0, 0, 0, 0, 0, 0 } );
+    Assert.True( y == (vlong)( -1 ) );
+    Assert.Equal( new byte[] { 1 }, (byte[])y );
+  }
+
   static bool IsPrime( int n )
   { if ( n < 2 ) return false;
     for ( int d = 2; d * d <= n; d++ ) if ( n % d == 0 ) return false;

@@ -117,6 +117,12 @@ public class ValidationTests
       L = Valid.Wire( "two A 192.0.2.6" ).Concat( Valid.Wire( "two TXT forged", false ) ).ToList();
       Assert.Equal( AS.Secure, Check( "two.valid.test", QT.A, L ) );
       Assert.NotEqual( AS.Secure, Check( "two.valid.test", QT.TXT, L ) );
+      // A signature that fails before one that verifies: the RRset is Secure, checked again too.
+      L = Valid.Wire( "more A 192.0.2.8" );
+      ( (RRSIG)L[1].D ).Signature[ 9 ] ^= 1;
+      L.Add( Valid.Wire( "more A 192.0.2.8" )[1] );
+      Assert.Equal( AS.Secure, Check( "more.valid.test", QT.A, L ) );
+      Assert.Equal( AS.Secure, Check( "more.valid.test", QT.A, L ) );
     }
   }
 

@@ -129,7 +129,10 @@ namespace ValviMex
             }
             R = Asterisk.Test(T, Mask);
             if (R != RC.NotFound) {
-                SaveAnswer(T, Asterisk);
+                if (R == RC.Ok)
+                    SaveAnswer(T, Asterisk);
+                else
+                    Rcode = R;
                 SaveWildNsec(Last);
                 return 0;
             }
