@@ -48,9 +48,9 @@ public class AuthoritativeTests
       S.Write( new byte[] { 0 }, 0, 1 );
       Thread.Sleep( 300 );
       S.Write( new byte[] { (byte)Q.Length }.Concat( Q ).ToArray(), 0, Q.Length + 1 );
-      byte[] B = new byte[ 512 ];
-      int n = S.Read( B, 0, B.Length );
-      Assert.Equal( "192.0.2.10", A( ServerFixture.Parse( B.Skip( 2 ).ToArray(), n - 2 ).Section[0].Single() ) );
+      byte[] L = ServerFixture.ReadAll( S, 2 );
+      byte[] B = ServerFixture.ReadAll( S, L[0] << 8 | L[1] );
+      Assert.Equal( "192.0.2.10", A( ServerFixture.Parse( B, B.Length ).Section[0].Single() ) );
     }
     using ( TcpClient C = new TcpClient( "127.0.0.1", 53 ) )
     { C.GetStream().Write( new byte[] { 0, (byte)Q.Length }.Concat( Q.Take( 5 ) ).ToArray(), 0, 7 );

@@ -56,6 +56,20 @@ public class RecursionTests
 
   static bool Converge( MergeRequest M, DnsRx Rx, int Entropy ){ Rx.Parse2(); return M.Converge( Rx, Entropy ); }
 
+  // The query in B[0..n), its message from Start on, answered with A 192.0.2.Last: QR AA, the question and its case kept,
+  // the answer after the question, then the rest (the OPT, its Ping).
+  static byte[] WithAnswer( byte[] B, int Start, int n, byte Last )
+  { int q = Start + 12;
+    while ( B[q] != 0 ) q += B[q] + 1;
+    q += 5;
+    byte[] R = new byte[ n + 16 ];
+    Array.Copy( B, R, q );
+    R[Start + 2] = 0x84; R[Start + 3] = 0; R[Start + 7] = 1;
+    new byte[] { 0xC0, 12, 0, 1, 0, 1, 0, 0, 14, 16, 0, 4, 192, 0, 2, Last }.CopyTo( R, q );
+    Array.Copy( B, q, R, q + 16, n - q );
+    return R;
+  }
+
   [Fact]
   public void RecursesFromTheRootHintsAndAnswersAgainFromTheCache()
   { using ( Socket Up = new Socket( AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp ) )
@@ -64,17 +78,7 @@ public class RecursionTests
       { byte[] B = new byte[ 512 ];
         EndPoint From = new IPEndPoint( IPAddress.Any, 0 );
         try
-        { while ( true )
-          { int n = Up.ReceiveFrom( B, ref From ), q = 12;
-            while ( B[q] != 0 ) q += B[q] + 1;
-            q += 5;
-            byte[] R = new byte[ n + 16 ];
-            Array.Copy( B, R, q );
-            R[2] = 0x84; R[3] = 0; R[7] = 1;
-            new byte[] { 0xC0, 12, 0, 1, 0, 1, 0, 0, 14, 16, 0, 4, 192, 0, 2, 7 }.CopyTo( R, q );
-            Array.Copy( B, q, R, q + 16, n - q );
-            Up.SendTo( R, From );
-          }
+        { while ( true ) Up.SendTo( WithAnswer( B, 0, Up.ReceiveFrom( B, ref From ), 7 ), From );
         } catch ( Exception ) { }
       } ){ IsBackground = true }.Start();
       lock ( Cache.Workers ) Cache.RootHints.Add( new byte[] { 127, 0, 0, 2 } );
@@ -145,14 +149,8 @@ public class RecursionTests
             using ( Socket C = Up.Accept() )
             { C.NoDelay = true;
               byte[] B = new byte[ 512 ];
-              int n = C.Receive( B ), q = 14;
-              while ( B[q] != 0 ) q += B[q] + 1;
-              q += 5;
-              byte[] R = new byte[ n + 16 ];
-              Array.Copy( B, R, q );
-              R[1] += 16; R[4] = 0x84; R[5] = 0; R[9] = 1;
-              new byte[] { 0xC0, 12, 0, 1, 0, 1, 0, 0, 14, 16, 0, 4, 192, 0, 2, 8 }.CopyTo( R, q );
-              Array.Copy( B, q, R, q + 16, n - q );
+              byte[] R = WithAnswer( B, 2, C.Receive( B ), 8 );
+              R[1] += 16;   // The length before the message.
               C.Send( R, 1, SocketFlags.None );
               Thread.Sleep( 200 );
               C.Send( R, 1, R.Length - 1, SocketFlags.None );

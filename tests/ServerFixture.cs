@@ -72,7 +72,7 @@ public class ServerFixture : IDisposable
     }
   }
 
-  static byte[] ReadAll( Stream S, int N )
+  internal static byte[] ReadAll( Stream S, int N )
   { byte[] B = new byte[ N ];
     for ( int i = 0, n; i < N; i += n )
       if ( ( n = S.Read( B, i, N - i ) ) == 0 ) throw new EndOfStreamException();
