@@ -72,10 +72,10 @@ class Hashing
     int op = 0;
     int scratch = 0;
     int sp = 0;
-    int senterite = 0;
-    for (; senterite < ilen; senterite++)
+    int ip = 0;
+    for (; ip < ilen; ip++)
     {
-      scratch = (scratch << 8) + b[senterite];
+      scratch = (scratch << 8) + b[ip];
       sp += 8;
       while (sp >= 5)
       {

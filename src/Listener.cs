@@ -28,15 +28,15 @@ internal abstract class Listener {
       IPInterfaceProperties IPS = Interface.GetIPProperties();
       UnicastIPAddressInformationCollection UIPC = IPS.UnicastAddresses;
 
-      foreach (UnicastIPAddressInformation UIPxC in UIPC) {
-        Listeners.Add(new UdpListener(53, UIPxC.Address));
-        Listeners.Add(new QrpListener(40, UIPxC.Address));
+      foreach (UnicastIPAddressInformation Unicast in UIPC) {
+        Listeners.Add(new UdpListener(53, Unicast.Address));
+        Listeners.Add(new QrpListener(40, Unicast.Address));
       }
     }
 
     for (int i = 0; i < 2; i++) {
-      bool listen = i == 1;
-      Listeners.Add(new TcpListener(53, listen));
+      bool IPv6 = i == 1;
+      Listeners.Add(new TcpListener(53, IPv6));
     }
   }
 

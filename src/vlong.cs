@@ -132,8 +132,8 @@ sealed class vlong {
 	Norm();
     }
 
-    public void Divide (vlong b, vlong dividend) {
-	dividend.Clear();
+    public void Divide (vlong b, vlong quotient) {
+	quotient.Clear();
 	int shift = Bits() - b.Bits() - 1;
 	if (shift > 0) {
 	    b.Shl(shift);
@@ -141,7 +141,7 @@ sealed class vlong {
 	for (;;) {
 	    while (CompareAbs(b,this) <= 0) {
 		Sub(b);
-		dividend.AddBit(shift);
+		quotient.AddBit(shift);
 	    }
 	    if (shift == 0) break;
 	    b.Shr(1);
