@@ -208,12 +208,11 @@ sealed class TCP_Sock : Sock16, IEquatable<TCP_Sock>
   static void SendCallback( IAsyncResult ar )
   {
     TCP_Sock Sock = (TCP_Sock) ar.AsyncState;
-    int nBytes;
     lock ( Cache.Workers )
     {
       try
       {
-        nBytes = Sock.Socket.EndSend(ar);
+        Sock.Socket.EndSend(ar);
         Sock.Sending = false;
         Sock.SendNext();
       }

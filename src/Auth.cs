@@ -130,7 +130,7 @@ static AS ValidateKeys(Domain Zone,Domain Anchor,FullRequest E, out RecordList K
     { DNSKEY k=(DNSKEY)rx.D;
       DigestType dt=(DigestType)0; // Best digest type
       foreach(DnsRecord rd in dsset.L)
-      { DnsRecord rx1=rd; DS d=(DS)rx1.D;
+      { DS d=(DS)rd.D;
         if (d.KeyTag==k.KeyTag && d.Alg==k.Alg)
         { DigestType dt1=d.DT;
           if (dt1==DigestType.SHA1 || dt1==DigestType.SHA256)
@@ -139,7 +139,7 @@ static AS ValidateKeys(Domain Zone,Domain Anchor,FullRequest E, out RecordList K
       }
       if (dt!=0)
       foreach(DnsRecord rd in dsset.L)
-      { DnsRecord rx1=rd; DS d=(DS)rx1.D;
+      { DS d=(DS)rd.D;
         if (d.KeyTag==k.KeyTag && d.Alg==k.Alg && d.DT==dt)
         { if (Verify(Zone,k,d)) { k.DsValidated=true; break; }
         }
@@ -298,11 +298,11 @@ static NSECX NsecCheckCover(Domain Name, RecordList AuthSect) // name covered by
    }
    else if (rx.T==QT.NSEC3)
    { NSEC3 n=(NSEC3)rx.D;
-     byte[] h=Hashing.Hash((NSEC3PARAM)n,Name);
+     byte[] h=Hashing.Hash(n,Name);
      byte[] r=Hashing.FromBase32(n,rx.Name.L);
      byte[] h2=n.Hash;
      if (BA.Covers(r,h,h2))
-     { byte[] g=Hashing.Hash((NSEC3PARAM)n,P);
+     { byte[] g=Hashing.Hash(n,P);
        if (BA.Equal(g,r)) { if(!IsDelegation(n)) return n; }
        else { if (!BA.Covers(r,g,h2)) return n; }
      }

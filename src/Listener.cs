@@ -49,8 +49,8 @@ internal abstract class Listener {
   }
 
   public static void Stop() {
-    foreach (Listener x in Listeners) { Listener y = x; y.Close(); }
-    foreach (TcpListener x in TcpListeners) { Listener y = x; y.Close(); }
+    foreach (Listener x in Listeners) x.Close();
+    foreach (TcpListener x in TcpListeners) x.Close();
   }
 
   protected static readonly Set<TcpListener> TcpListeners = new Set<TcpListener>();

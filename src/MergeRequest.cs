@@ -356,9 +356,8 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
   int Process( byte Section, DnsRx Rx, int Entropy )
   { List<DnsRecord> SectionRecords = Rx.Section[Section];
     List<Domain> DnameOwners = null;
-    foreach ( DnsRecord X in SectionRecords )
+    foreach ( DnsRecord R in SectionRecords )
     { 
-      DnsRecord R = X;
       if ( R.T == QT.DNAME ) 
       {
         if ( DnameOwners == null ) DnameOwners = new List<Domain>();
@@ -367,14 +366,13 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
     }
 
     int Action = 0;
-    foreach ( DnsRecord X in SectionRecords )
-    { DnsRecord R = X; 
+    foreach ( DnsRecord R in SectionRecords )
+    {
       if ( R.T == QT.CNAME && DnameOwners != null && GeneratedBy( R.Name, DnameOwners ) )
       { Log( "Discarded synthesized CNAME " + R.Name );
         continue;
       }
-      int action = Process( R.Name, R.T, R.D, Section, Rx.F.AA, Entropy );
-      Action |= action;
+      Action |= Process( R.Name, R.T, R.D, Section, Rx.F.AA, Entropy );
     }
     return Action;
   }

@@ -69,7 +69,7 @@ class NSEC3PARAM : Single
   { Tx.Put8( (byte)HashAlgorithm );
     Tx.Put8( Flags );
     Tx.Put16( Iterations );
-    Tx.PutBytes( Salt, (BitStream)null );
+    Tx.PutBytes( Salt, null );
   }
 
   public override bool EqualTo( Single _D )
@@ -108,7 +108,7 @@ class NSEC3 : NSEC3PARAM, NSECX
 
   public override void Write( DnsTx Tx )
   { base.Write( Tx );
-    Tx.PutBytes( Hash, (BitStream)null );
+    Tx.PutBytes( Hash, null );
     Tx.PutBytes( TypeBitMap );
   }
 

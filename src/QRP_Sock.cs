@@ -205,7 +205,6 @@ class QRP_Sock : Sock, IEquatable<QRP_Sock>
   {
     LastActive = Cache.Clock;
     SRx = new DnsRx(1400);
-    EndPoint AnyEndPoint = GetAnyEndPoint(false);
     Socket.BeginReceive(
       SRx.Buffer, 0, SRx.Buffer.Length, SocketFlags.None,      // Arguments.
       new AsyncCallback(ReceiveCallback), this);  // Callback, State.

@@ -47,7 +47,7 @@ sealed class TcpListener : Listener
             {
             try
                 {
-                int N = L.Socket.EndSend(ar);
+                L.Socket.EndSend(ar);
                 L.Sending = false;
                 L.SendNext();
                 }

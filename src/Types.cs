@@ -18,7 +18,7 @@ internal abstract class DomainData : Single {
 
 
   public override bool EqualTo(Single _D) {
-    DomainData that = (DomainData)(object)_D;
+    DomainData that = (DomainData)_D;
     return that.D == this.D && Data.EqualTTL(TTL, that.TTL);
   }
 
@@ -78,7 +78,7 @@ internal sealed class MX : DomainData {
   }
 
   public override bool EqualTo(Single _D) {
-    MX that = (MX)(object)_D;
+    MX that = (MX)_D;
     return that.D == D && that.Preference == Preference
       && Data.EqualTTL(that.TTL, TTL);
   }
@@ -109,7 +109,7 @@ internal sealed class SRV : DomainData {
   }
 
   public override bool EqualTo(Single _D) {
-    SRV that = (SRV)(object)_D;
+    SRV that = (SRV)_D;
     return that.D == D && that.Priority == Priority && that.Weight == Weight
       && that.Port == Port && Data.EqualTTL(that.TTL, TTL);
   }
@@ -152,7 +152,7 @@ internal sealed class SOA : DomainData {
   }
 
   public override bool EqualTo(Single _D) {
-    SOA that = (SOA)(object)_D;
+    SOA that = (SOA)_D;
     return that.D == D && that.RNAME == RNAME
       && that.SERIAL == SERIAL && that.REFRESH == REFRESH
       && that.RETRY == RETRY && that.EXPIRE == EXPIRE && that.MINIMUM == MINIMUM
@@ -195,7 +195,7 @@ internal class A : Single {
   }
 
   public override bool EqualTo(Single _D) {
-    A that = (A)(object)_D;
+    A that = (A)_D;
     return that.D == D && Data.EqualTTL(that.TTL, TTL);
   }
 
@@ -246,7 +246,7 @@ internal class TXT : Single {
 
 
   public override bool EqualTo(Single _D) {
-    TXT that = (TXT)(object)_D;
+    TXT that = (TXT)_D;
     int N = that.A.Count;
     if (N != A.Count) return false;
     for (int i = 0; i < N; i++)
@@ -280,7 +280,7 @@ internal class HINFO : Single {
   }
 
   public override bool EqualTo(Single _D) {
-    HINFO that = (HINFO)(object)_D;
+    HINFO that = (HINFO)_D;
     return BA.Equal(Hardware, that.Hardware) && BA.Equal(OS, that.OS);
   }
 
@@ -406,7 +406,7 @@ internal class AltNameServers : Data {
     int n = Values.Length;
     Servers = new Domain[n];
     for (int i = 0; i < n; i++) {
-      NS X = (NS)(object)Values[i];
+      NS X = (NS)Values[i];
       Servers[i] = X.D;
       if (X.TTL < TTL) { TTL = X.TTL; AbsTTL = X.AbsTTL; }
     }

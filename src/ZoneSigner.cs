@@ -58,14 +58,12 @@ class ZoneSigner
   { StreamWriter f = SafeFile.CreateText( Filename );
     bool ok = false;
     try
-    { int n = 0;
-      foreach ( Key k in Keys ) if ( k.Age <= k.T3 || k.Ksk )
+    { foreach ( Key k in Keys ) if ( k.Age <= k.T3 || k.Ksk )
       { f.WriteLine( DateConv.Format( k.Created ) );
         f.WriteLine( (int)k.Alg );
         f.WriteLine( "p=" + ToHex( k.Pri.p ) );
         f.WriteLine( "q=" + ToHex( k.Pri.q ) );
         f.WriteLine( "e=" + ToHex( k.Pri.e ) );
-        n += 1;
         Log( "Saved key " + k );
       }
       ok = true;      
