@@ -216,7 +216,7 @@ internal class DnsRecord : IEquatable<DnsRecord> {
   public Single D;
   public BitArray Case;
 
-  public DnsRecord(Domain _Name, Single _D) : this(_Name, _D.GetT, 1, _D, null) { }
+  public DnsRecord(Domain _Name, Single _D) : this(_Name, _D.GetT, (int)QC.IN, _D, null) { }
   public DnsRecord(Domain _Name, QT _T, int Class, Single _D) : this(_Name, _T, Class, _D, null) { }
   public DnsRecord(Domain _Name, QT _T, int Class, Single _D, BitArray _Case) {
     Name = _Name; T = _T; D = _D; Case = _Case;

@@ -39,7 +39,7 @@ sealed class DnsRx : DnsDataInput
       Domain Name = ReadName( out Case );
       QT T = (QT)Read16();
       Read16(); // Class
-      Questions.Add( new DnsRecord( Name, T, 1, null, Case ) );
+      Questions.Add( new DnsRecord( Name, T, (int)QC.IN, null, Case ) );
     }
     for ( int s = 0; s < 3; s++ )
     { Section[s] = new List<DnsRecord>();
@@ -63,7 +63,7 @@ sealed class DnsRx : DnsDataInput
     RRDataCheck();
     S.SetTTL( TTL );
     S.Category = DCAT.PW;
-    L.Add( new DnsRecord( Name, T, 1, S ) );
+    L.Add( new DnsRecord( Name, T, (int)QC.IN, S ) );
   }
 
   void Need( int n ){ if ( Ix + n > N ) throw new IndexOutOfRangeException( "Short packet" ); }

@@ -336,7 +336,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
       l.Add( r );
 
       r.AddConfidence( Entropy, CurrentResponse, l, Check );
-      if ( Section == 0 ) Action |= 2;
+      if ( Section == 0 ) Action |= PA.Answer;
 
       if ( T == QT.NS && ( D.Category == DCAT.PW || Owner.IsRoot ) )
       { if ( !AA ) CurrentResponse.ReferTo = Owner;
@@ -401,7 +401,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
       for ( byte Section = 0; Section <= 2; Section++ )
         action |= Process( Section, rx, Entropy );
 
-      bool Redirect = ( action & 2 ) != 0;
+      bool Redirect = ( action & PA.Answer ) != 0;
       if ( Redirect ) CurrentResponse.ReferTo = null; // Not ok, but REFER redirects
       if ( Rcode == RC.Ok ) 
       { if ( rx.F.AA && !Redirect ) Rcode = RC.NoData; else if ( !Redirect && CurrentResponse.ReferTo == null ) Rcode = RC.ServerFail; }

@@ -228,7 +228,7 @@ class RRSIG : Single
   public override void FetchSignature(RecordList L, QT T, Domain Name, DCAT Category)
   {
     if (T == TypeCovered && Category == this.Category && AbsTTL >= Cache.Clock)
-      L.Add(new DnsRecord(Name, QT.RRSIG, 1, this, null));
+      L.Add(new DnsRecord(Name, QT.RRSIG, (int)QC.IN, this, null));
   }
 
   public override string Dump

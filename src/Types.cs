@@ -452,7 +452,7 @@ internal class AltNameServers : Data {
         R.AbsTTL = AbsTTL;
         R.Category = Category;
         R.Version = Version;
-        L.Add(new DnsRecord(Name, QT.NS, 1, R));
+        L.Add(new DnsRecord(Name, QT.NS, (int)QC.IN, R));
       }
     }
   }

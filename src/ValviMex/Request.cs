@@ -376,7 +376,7 @@ namespace ValviMex
                 PutNsec(P, nce, true);
             }
             protected override void SaveAnswer(Domain Name, Single Data) {
-                Answers.Add(new DnsRecord(Name, Data.GetT, 1, Data, null));
+                Answers.Add(new DnsRecord(Name, Data.GetT, (int)QC.IN, Data, null));
             }
 
             private void DoAxfr() {
