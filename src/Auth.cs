@@ -207,7 +207,7 @@ static AS CheckDelegation(Domain Name, FullRequest E)
 { // Check DS is not present, and try to prove NoData on DS query
   RecordList Section=new RecordList(null,true); // create temp RecordList
   Name.Fetch(Section,QT.DS,DCAT.DnAuth);
-  int nd=NoData1(Name,QT.DS,Section);
+  int nd=NoDataProof(Name,QT.DS,Section);
   if (nd==0) { E.Log("CheckDelegation failed Name="+Name); return AS.Bogus; }
   AS rs=E.CheckSection(Section,false);
   if (rs==AS.Insecure) { E.Log("CheckDelegation Sigs did not verify "+Name); return AS.Bogus; }
@@ -318,7 +318,7 @@ static Domain BetterEncloser(Domain N1, Domain N2, Domain ce)
   if (ce==null || L1>ce.Level) ce=N1;
   return ce;
 }
-static void FindClosestEncloser1(Domain QNAME, RecordList AuthSect, out Domain ce)
+static void FindClosestEncloserNsec(Domain QNAME, RecordList AuthSect, out Domain ce)
 { ce=null;
   foreach(DnsRecord rx in AuthSect.L)
   { if (rx.T==QT.NSEC)
@@ -334,8 +334,8 @@ static void FindClosestEncloser1(Domain QNAME, RecordList AuthSect, out Domain c
     if (C==null) ce=null;
   }
 }
-// FindClosestEncloser3 preconditions: QNAME exists (implicitly), does not contain wild card.
-static NSEC3 FindClosestEncloser3(Domain QNAME, RecordList AuthSect, out Domain ce)
+// FindClosestEncloserNsec3 preconditions: QNAME exists (implicitly), does not contain wild card.
+static NSEC3 FindClosestEncloserNsec3(Domain QNAME, RecordList AuthSect, out Domain ce)
 { ce=QNAME; Domain X=null;
   NSECX U;
   while (true)
@@ -355,8 +355,8 @@ static NSEC3 FindClosestEncloser3(Domain QNAME, RecordList AuthSect, out Domain 
 static NSEC3 FindClosestEncloser(Domain QNAME, RecordList AuthSect, out Domain ce)
 { NSEC3 n=null;
   ce=null;
-  FindClosestEncloser1(QNAME,AuthSect,out ce);
-  if (ce==null) n=FindClosestEncloser3(QNAME,AuthSect,out ce);
+  FindClosestEncloserNsec(QNAME,AuthSect,out ce);
+  if (ce==null) n=FindClosestEncloserNsec3(QNAME,AuthSect,out ce);
   return n;
 }
 
@@ -399,7 +399,7 @@ the DS bit being clear as a negative reply.  It would be allowable if
 there is no SL=-1 also for that name.
 */
 
-static int NoData1(Domain QNAME,QT T, RecordList AuthSect) // returns indeterminate or no data
+static int NoDataProof(Domain QNAME,QT T, RecordList AuthSect) // returns indeterminate or no data
 { NSECX sx;
   sx=NsecCheckMatch(QNAME,AuthSect);
   if (sx!=null) return CheckBitmap(sx,T); // no data: QNAME matches one of the NSEC/NSEC3
@@ -423,12 +423,12 @@ public static AS NoData(Domain Name, QT T, FullRequest E) { // Can assume the Dn
  Domain Anchor;
  AS rs=FindTrustAnchor(Name,out Anchor);
  if (Anchor!=null
-     && NoData1(Name,T,E.AuthSect)==0) rs=CheckInsecure(Name,Anchor,E); // check insecurity if negative response could not be proven.
+     && NoDataProof(Name,T,E.AuthSect)==0) rs=CheckInsecure(Name,Anchor,E); // check insecurity if negative response could not be proven.
  E.Log("NoData ["+Name+" "+T+"] => "+rs);
  return rs;
 }
 
-  static bool NxDomain1(Domain QNAME, RecordList AuthSect)
+  static bool NxDomainProven(Domain QNAME, RecordList AuthSect)
   { Domain ce;
     FindClosestEncloser(QNAME,AuthSect,out ce);
     if (ce==null) return false;
@@ -439,7 +439,7 @@ public static AS NxDomain(Domain Name, FullRequest E) {
 
  Domain Anchor;
  AS rs=FindTrustAnchor(Name,out Anchor);
- if (Anchor!=null && !NxDomain1(Name,E.AuthSect)) rs=CheckInsecure(Name,Anchor,E); // check insecurity if negative response could not be proven.
+ if (Anchor!=null && !NxDomainProven(Name,E.AuthSect)) rs=CheckInsecure(Name,Anchor,E); // check insecurity if negative response could not be proven.
 
  E.Log("NxDomain "+Name+" => "+rs);
  return rs;

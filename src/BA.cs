@@ -14,7 +14,7 @@ sealed class ByteComparer : IEqualityComparer<byte[]>, IComparer<byte[]>
     return i;
   }
   public int Compare( byte[] a, byte[] b )
-  { return BA.Cf( a, b );
+  { return BA.Compare( a, b );
   }
 }
 
@@ -32,7 +32,7 @@ sealed class BA
     return i;
   }
 
-  public static int Cf( byte[] A, byte[] B )
+  public static int Compare( byte[] A, byte[] B )
   { int al = A.Length;
     if ( al > B.Length ) al = B.Length;
     for ( int i = 0; i < al; i ++ ) if ( A[i] != B[i] ) return A[i] < B[i] ? -1 : +1;
@@ -40,7 +40,7 @@ sealed class BA
   }
 
   public static bool Covers( byte[] Before, byte[] Name, byte[] After )
-  { return Cf( Before, After ) < 0 ? Cf( Before, Name ) < 0 && Cf( Name, After ) < 0 : Cf( Before, Name ) < 0 || Cf( Name, After ) < 0;
+  { return Compare( Before, After ) < 0 ? Compare( Before, Name ) < 0 && Compare( Name, After ) < 0 : Compare( Before, Name ) < 0 || Compare( Name, After ) < 0;
   }
 
   // Input : an ascii representation of a hex encoded binary string. Output : the decoded binary string.

@@ -127,7 +127,7 @@ internal abstract class Single : Data {
       case QT.NSEC3PARAM: return new NSEC3PARAM(Rx);
       case QT.TEST: return new TEST(Rx);
     }
-    G g = new G(T);
+    RawData g = new RawData(T);
     g.D = Rx.ReadBytes();
     return g;
   }
@@ -194,16 +194,16 @@ internal sealed class Alt : Data {
 
 // A record held as its raw data.
 
-internal class G : Single {
+internal class RawData : Single {
   QT T;
   public byte[] D;
 
-  public G(QT _T) { T = _T; }
+  public RawData(QT _T) { T = _T; }
 
   public override QT GetT { get { return T; } }
   public override void Write(DnsTx Tx) { Tx.PutBytes(D); }
   public override bool EqualTo(Single _D) {
-    G that = (G)_D;
+    RawData that = (RawData)_D;
     return BA.Equal(D, that.D) && Data.EqualTTL(TTL, that.TTL);
   }
   public override string Dump { get { return BA.Hex(D) + DumpTTL; } }

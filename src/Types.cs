@@ -207,7 +207,7 @@ internal class A : Single {
 }
 
 
-internal class AAAA : G {
+internal class AAAA : RawData {
   public long Scope;
 
   public override byte[] Bytes { get { return D; } }
@@ -218,7 +218,7 @@ internal class AAAA : G {
 }
 
 
-internal class TEST : G {
+internal class TEST : RawData {
   public TEST(DnsDataInput Rx) : base(QT.TEST) {
     D = Rx.ReadTestData();
   }
@@ -773,13 +773,13 @@ internal sealed class Domain {
   }
 
   public override string ToString() {
-    return IsRoot ? "<root>" : ToString0();
+    return IsRoot ? "<root>" : LabelsToString();
   }
 
-  private string ToString0() {
+  private string LabelsToString() {
     string result = System.Text.Encoding.ASCII.GetString(L);
     if (Parent != null && !Parent.IsRoot) {
-      result += '.' + Parent.ToString0();
+      result += '.' + Parent.LabelsToString();
     }
     return result;
   }
@@ -821,10 +821,10 @@ internal sealed class Label {
 internal sealed class DomainComparer : IComparer<Domain> {
   public static DomainComparer Instance = new DomainComparer();
 
-  private int Compare0(Domain a, Domain b) {
+  private int CompareSameLevel(Domain a, Domain b) {
     if (a == b) return 0;
     while (a.Parent != b.Parent) { a = a.Parent; b = b.Parent; }
-    return BA.Cf(a.L, b.L);
+    return BA.Compare(a.L, b.L);
   }
 
 
@@ -839,7 +839,7 @@ internal sealed class DomainComparer : IComparer<Domain> {
       --al_bl;
     }
 
-    int d = Compare0(a, b);
+    int d = CompareSameLevel(a, b);
     return d != 0 ? d : al_bl;
   }
 
