@@ -145,7 +145,7 @@ static class Cache
     new MergeRequest( Server, T, Name, Cont );
   }
 
-  // Root.TimeCheck: timeouts, transfers, clean-ups and the cache sweep.
+  // The timer: timeouts, transfers, clean-ups and the cache sweep.
   static void TimerLoop()
   { int LastSweep = GetClock();
     while ( !Stopping )

@@ -173,15 +173,15 @@ class Loader
 
     public static void LoadAnchors(List<DnsRecord> RecordList)
         {
-        Set<SimpleRRset> TempDict = new Set<SimpleRRset>();    
+        Set<SimpleRRset> RRsets = new Set<SimpleRRset>();    
         foreach (DnsRecord R in RecordList)
             {
             SimpleRRset X = new SimpleRRset(R.Name,R.T);
-            X = TempDict[X];
+            X = RRsets[X];
             R.D.Category = DCAT.Anchor;
             X.Values.Add(R.D);
             }
-        foreach (SimpleRRset X in TempDict)
+        foreach (SimpleRRset X in RRsets)
             Save(X.Owner,X.T,X.Values,null);        
         }
 

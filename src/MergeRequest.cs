@@ -79,7 +79,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
     { Working = true;
       return false;
     }
-    Log( "Queued " + Name + " " + T + " BW=" + NS.BW );
+    Log( "Queued " + Name + " " + T + " BW=" + NS.Bailiwick );
     W.Log( "Is worker" );
     Next = W.Next;
     W.Next = this;
@@ -117,7 +117,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
     }
     else if ( Status == RC.Timeout )
     { if ( Protocol == TP.QRP && CurQuery.ProgressOk() )
-      { // Quic is making progress.
+      { // QRP is making progress.
         return;
       }
       Log( "Timeout : incrementing TimeoutCount" );
@@ -185,7 +185,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
     Log( "Got Response [" + Name + " " + T + "] Rx.N=" + Rx.N + " E=" + Entropy 
        + " Rcode=" + Rx.F.Rcode + " AA=" + Rx.F.AA + " TC=" + Rx.F.TC
        + " after " + (System.DateTime.Now.Ticks - Sq.StartTicks)/1e7 + " seconds "
-       + " BW=" + NS.BW + " NS=" + NS.Name + " IP=" + BA.DotDec( NS.IP ) + " Opt=" + Rx.Opt
+       + " BW=" + NS.Bailiwick + " NS=" + NS.Name + " IP=" + BA.DotDec( NS.IP ) + " Opt=" + Rx.Opt
        );
 
     if ( T == QT.AXFR )
@@ -248,7 +248,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
   { return Cont.OkToContinue(); }
 
   public void Send( SimpleQuery Sq ) // Called by NameServer.
-  { Log( "SimpleQuery [" + Sq.Name + " " + Sq.T + "] PR=" + Protocol + " BW=" + NS.BW + " NS=" + NS.Name + " IP=" + BA.DotDec( NS.IP )
+  { Log( "SimpleQuery [" + Sq.Name + " " + Sq.T + "] PR=" + Protocol + " BW=" + NS.Bailiwick + " NS=" + NS.Name + " IP=" + BA.DotDec( NS.IP )
         + " Case=" + ( Sq.Case == null ? "no" : "yes" ) + " Edns=" + Sq.Edns + " EdnsResponseBufferSize=" + Sq.EdnsResponseBufferSize );
     Asker Ask = null;
     switch ( Protocol )
@@ -260,7 +260,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
     Ask.Ask( Sq, NS );
   }
 
-  public void Timeout() // Called by Root.TimeCheck
+  public void Timeout() // Called by Cache.TimerLoop
   { if ( !Finished ) 
     { try
       { Go( RC.Timeout );
@@ -280,10 +280,10 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
   }
 
   int Process( Domain Owner, QT T, Single D, byte Section, bool AA, int Entropy ) // Called for results from one response.
-  { if ( !Owner.EndsWith( NS.BW ) ) return 1;
+  { if ( !Owner.EndsWith( NS.Bailiwick ) ) return 1;
     QT T2 = T == QT.RRSIG ? ( (RRSIG) D ).TypeCovered : T;
 
-    if ( Section != 0 && T2 == QT.NS && (Object)Owner == (Object)NS.BW ) return 1;
+    if ( Section != 0 && T2 == QT.NS && (Object)Owner == (Object)NS.Bailiwick ) return 1;
 
     if ( Section == 0 || ( AA && Section == 1 && T2 != QT.NS ) || T2 == QT.DS )
     { D.Category = DCAT.W; }

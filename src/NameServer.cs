@@ -3,7 +3,7 @@ using System;
 using GdnsLib;
 
 class NameServer
-{ public readonly Domain BW;
+{ public readonly Domain Bailiwick;
   public readonly Domain Name;
   public Single D;
   public byte[] IP;
@@ -15,8 +15,8 @@ class NameServer
   public readonly int TTL;
   TP SavedProtocol;
   
-  public NameServer( Domain _BW, Domain _Name, int _TTL )
-  { BW = _BW; Name = _Name;
+  public NameServer( Domain _Bailiwick, Domain _Name, int _TTL )
+  { Bailiwick = _Bailiwick; Name = _Name;
     TTL = _TTL;
   }
 

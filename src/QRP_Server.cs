@@ -152,8 +152,8 @@ class QrpListener : UdpListener
       EncryptAndSendResponse(BigTx.TrimBuffer(), H);
       return;
     }
-    ulong CksPos = Cookie_Base + (ulong)H.Version;
-    if (H.Opcode == QRM.Multi && CksPos != H.Cookie)
+    ulong Cookie = Cookie_Base + (ulong)H.Version;
+    if (H.Opcode == QRM.Multi && Cookie != H.Cookie)
     {
       H.Status = QRS.Cookie;
       SendSetupResponse(H);
@@ -176,7 +176,7 @@ class QrpListener : UdpListener
         More = H.PageSize;
       Tx.PutSlice(Big, Offset, More);
       Tx.Put32(ResponseSize);
-      Tx.Put64(CksPos);
+      Tx.Put64(Cookie);
       Tx.Put8((byte)doing);
       Tx.Put24(H.PageNum + page);
       Tx.Put16(H.PageSize);

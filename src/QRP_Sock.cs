@@ -192,7 +192,7 @@ class QRP_Sock : Sock, IEquatable<QRP_Sock>
     }
     if (Tunnel)
     {
-      DnsTx Tx = new DnsTx(27 + Query.Length);  // Resize Query to make room for KT_QRP header.
+      DnsTx Tx = new DnsTx(27 + Query.Length);  // Resize Query to make room for the tunnel header.
       Tx.PutTunnelHeader(false);
       Tx.PutBytes(Query);
       Query = Tx.Buffer;
