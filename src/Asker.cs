@@ -344,7 +344,7 @@ sealed class UDP_Sock : Sock16, IEquatable<UDP_Sock>
 
   public bool Equals( UDP_Sock x ) 
   { 
-    return (object)x == (object)this;
+    return x == this;
   }
 
   DnsRx Rx;

@@ -28,7 +28,7 @@ namespace GdnsLib
     readonly List<RR> RRs = new List<RR>();
 
     public static LocalRRset New( RRset S, Response R )
-    { foreach ( LocalRRset x in R.Sets ) if ( (Object)x.S == (Object)S ) return x;
+    { foreach ( LocalRRset x in R.Sets ) if ( x.S == S ) return x;
       LocalRRset L = new LocalRRset();
       L.S = S;
       R.Sets.Add( L );
@@ -53,7 +53,7 @@ namespace GdnsLib
     { RRset X = new RRset();
       X.T = T; X.Name = Owner; X.Section = Section; X.Optional = !Check;
       RRset S = Sets[ X ];
-      if ( (Object)S == (Object)X ) S.Check = new CI_Set();
+      if ( S == X ) S.Check = new CI_Set();
       return S;
     }
 
@@ -64,7 +64,7 @@ namespace GdnsLib
     }
 
     public bool Equals( RRset x )
-    { return (Object)x.Name == (Object)Name && x.T == T && x.Section == Section; }
+    { return x.Name == Name && x.T == T && x.Section == Section; }
 
     public override int GetHashCode(){ return Name.GetHashCode() + (int)T + Section; }
   }
@@ -79,7 +79,7 @@ namespace GdnsLib
     { RR X = new RR();
       X.S = S; X.D = D;
       RR r = RRs[ X ];
-      if ( (Object)r == (Object)X ) r.Present = new CI_Set();
+      if ( r == X ) r.Present = new CI_Set();
       return r;
     }
 
@@ -87,7 +87,7 @@ namespace GdnsLib
     { Present.AddConfidence( 1, Entropy, R, L, !Check ); }
 
     public bool Equals( RR x )
-    { return (Object)x.S == (Object)S && D.EqualTo( x.D ); }
+    { return x.S == S && D.EqualTo( x.D ); }
 
     public override int GetHashCode(){ return S.GetHashCode(); }
   }

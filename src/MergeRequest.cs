@@ -58,7 +58,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
   }
 
   public bool Equals( MergeRequest x )
-  { return this.T == x.T && (Object)this.Name == (Object)x.Name; }
+  { return this.T == x.T && this.Name == x.Name; }
 
   public override int GetHashCode() { return (int)T + Name.GetHashCode(); }
 
@@ -75,7 +75,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
 
   public bool Wait()
   { MergeRequest W = Cache.Workers[ this ];
-    if ( (Object) W == (Object) this )
+    if ( W == this )
     { Working = true;
       return false;
     }
@@ -283,7 +283,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
   { if ( !Owner.EndsWith( NS.Bailiwick ) ) return 1;
     QT T2 = T == QT.RRSIG ? ( (RRSIG) D ).TypeCovered : T;
 
-    if ( Section != 0 && T2 == QT.NS && (Object)Owner == (Object)NS.Bailiwick ) return 1;
+    if ( Section != 0 && T2 == QT.NS && Owner == NS.Bailiwick ) return 1;
 
     if ( Section == 0 || ( AA && Section == 1 && T2 != QT.NS ) || T2 == QT.DS )
     { D.Category = DCAT.W; }
@@ -300,7 +300,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
     int Action = 0;
 
     // CNames are not marked as Check, because we don't know the target domain yet.
-    bool Check = T != this.T && T != QT.CNAME || (Object) Owner != (Object) Name;
+    bool Check = T != this.T && T != QT.CNAME || Owner != Name;
 
     // NS Names not marked as Check - you can't really check delegation Names.
     if ( T == QT.NS && Name.EndsWith( Owner ) ) Check = false;
@@ -349,7 +349,7 @@ sealed class MergeRequest : Task, IEquatable<MergeRequest>
 
   private static bool GeneratedBy( Domain CNameOwner, List<Domain> DnameOwners )
   { foreach ( Domain Dname in DnameOwners )
-    { if ( (Object)CNameOwner != (Object)Dname && CNameOwner.EndsWith( Dname ) ) return true; }
+    { if ( CNameOwner != Dname && CNameOwner.EndsWith( Dname ) ) return true; }
     return false;
   }
 

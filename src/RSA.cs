@@ -40,7 +40,7 @@ class RSA
     byte[] Prefix = GetPrefix(Alg);
 
     int ExponentLength = 1;
-    int ExponentRead = (int)PublicKey[0];
+    int ExponentRead = PublicKey[0];
     if (ExponentRead == 0)
     {
       ExponentLength = 3;

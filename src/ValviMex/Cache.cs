@@ -35,7 +35,7 @@ namespace ValviMex
             if (T == QT.ANY_ADDRESS)
                 T = QT.A;
             if (Mr.UseCase && Mr.Protocol == TP.UDP)
-                Case = Random.Bits((byte)Name.Alpha);
+                Case = Random.Bits(Name.Alpha);
             EdnsResponseBufferSize = Mr.UseCase ? 1400 : 512;
             Mr.Send(this);
         }
