@@ -18,8 +18,7 @@ sealed class Random
   public static UInt16 Number16()
   {
     byte[] A = Bytes(2);
-    UInt16 N = (UInt16)((A[0] << 8) + A[1]);
-    return N;
+    return (UInt16)((A[0] << 8) + A[1]);
   }
 
   public static UInt64 Number64()

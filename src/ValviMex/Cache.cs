@@ -73,10 +73,8 @@ namespace ValviMex
                     Score += Name.Alpha;
             }
             if (Rx.Opt != null && ExtID != null) {
-                OC oc;
                 foreach (Option o in Rx.Opt.Options) {
-                    oc = o.Code;
-                    if (oc == OC.Ping || oc == OC.PingRadio) {
+                    if (o.Code == OC.Ping || o.Code == OC.PingRadio) {
                         if (BA.Equal(ExtID, o.Data))
                             Score += ExtID.Length * 8;
                         break;
